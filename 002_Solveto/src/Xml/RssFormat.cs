@@ -1,0 +1,9 @@
+namespace Solveto.Xml
+{
+	/// <summary>
+	/// Has no members and holds no state.
+	/// </summary>
+	public class RssFormat
+	{
+	}
+}
