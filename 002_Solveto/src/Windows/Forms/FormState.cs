@@ -198,6 +198,10 @@ namespace Solveto.Windows.Forms
 				sb.Append(form.WindowState.ToString());
 				return sb.ToString();
 			}
+			set
+			{
+				SetValue(value);
+			}
 		}
 
 		public void EnsureInScreen()
