@@ -9,7 +9,6 @@ namespace ObvaDex
     using System.Threading;
     using System.Windows.Forms;
     using GlueW32;
-    using System.Management;
 
     public class Application2
     {
