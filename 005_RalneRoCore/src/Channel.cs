@@ -16,7 +16,6 @@ namespace RalneRo.Core
 	using System.Diagnostics;
 	using System.IO;
 	using Solveto.Net;
-	using Solveto.Utility;
 	using Solveto.Xml;
 
 	//================================================================================================
@@ -2492,6 +2491,15 @@ namespace RalneRo.Core
 		/// チャンネルが持つフラグ
 		/// </summary>
 		//============================================================================================
+		/// <summary>
+		/// The update state of a channel (UpdateState column).
+		/// </summary>
+		public enum State {
+			None = 0,
+			UpdateReady,
+			Updating,
+		}
+
 		[Flags]
 		public enum Flags {
 			None           = 0,

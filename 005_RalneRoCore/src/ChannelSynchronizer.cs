@@ -51,7 +51,12 @@ namespace RalneRo.Core
 					NewsDataSet.ChannelRow child2 = (NewsDataSet.ChannelRow)
 						ByUrl[url];
 					if( child2 != null )
+					{
+						// The deleted row leaves BySourceId too, so nothing finds or deletes it again.
+						if( !child2.IsSourceIdNull() && BySourceId[child2.SourceId] == child2 )
+							BySourceId.Remove(child2.SourceId);
 						Channel.Delete(child2);
+					}
 
 					ByUrl[url] = child;
 				}
@@ -197,13 +202,17 @@ namespace RalneRo.Core
 		}
 
 		/// <summary>
-		/// A childless Sibling row may always go; otherwise the row and every descendant must be
+		/// A childless folder row may always go; otherwise the row and every descendant must be
 		/// imported, so user-added entries are kept.
 		/// </summary>
 		private static bool IsSafeToDelete(NewsDataSet.ChannelRow row)
 		{
+			// A row in more than one map may already be gone.
+			if( (row.RowState & (System.Data.DataRowState.Deleted | System.Data.DataRowState.Detached)) != 0 )
+				return false;
+
 			NewsDataSet.ChannelRow[] kids = row.GetChannelRows();
-			if( (int)row.ChannelType == (int)ChannelType.Sibling && kids.Length == 0 )
+			if( (int)row.ChannelType == (int)ChannelType.Folder && kids.Length == 0 )
 				return true;
 
 			if( ! Channel.GetIsImported(row) )

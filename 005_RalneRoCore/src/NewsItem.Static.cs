@@ -205,7 +205,7 @@ namespace RalneRo.Core {
     #region フィルター文字列の作成
 
         public static void AppendFilter(StringBuilder filter, Flags flags, FilterType type) {
-            if (type == FilterType.Never) {
+            if (type == FilterType.NoFilter) {
                 return;
             }
             if (filter.Length > 0) {

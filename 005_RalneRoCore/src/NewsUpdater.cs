@@ -163,7 +163,7 @@ namespace RalneRo.Core {
 					DataView queue = new DataView(News.News);
 					StringBuilder filter = new StringBuilder();
 					filter.Append("ISNULL(State,0)=");
-					filter.Append((int)NewsItem.State.ReadyToCacheOffline);
+					filter.Append((int)NewsItem.States.CacheOffline);
 					NewsItem.AppendFilter(filter, NewsItem.Flags.CachedOffline, FilterType.Exclude);
 					queue.RowFilter = filter.ToString();
 
@@ -361,6 +361,8 @@ namespace RalneRo.Core {
 			}
 
 			News.AddLog(null, string.Format("{0} 件の記事を既読に設定しました", AutoMarkReadCount));
+			// Each round reports its own count.
+			AutoMarkReadCount = 0;
 		}
 		#endregion
 

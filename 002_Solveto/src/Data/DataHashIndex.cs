@@ -77,10 +77,13 @@ namespace Solveto.Data
 						// handler that was never added has no effect.
 						dt.RowChanging -= new System.Data.DataRowChangeEventHandler(OnRowChangingAddRemove);
 						dt.RowChanged -= new System.Data.DataRowChangeEventHandler(OnRowChangedAddRemove);
+						dt.RowDeleting -= new System.Data.DataRowChangeEventHandler(OnRowChanging);
+						dt.RowDeleting -= new System.Data.DataRowChangeEventHandler(OnRowChangingAddRemove);
 						break;
 					case DataIndexUpdateMode.Auto:
 						dt.RowChanging += new System.Data.DataRowChangeEventHandler(OnRowChanging);
 						dt.RowChanged += new System.Data.DataRowChangeEventHandler(OnRowChanged);
+						dt.RowDeleting += new System.Data.DataRowChangeEventHandler(OnRowChanging);
 						// Rebuilds from the current rows because changes made while not subscribed
 						// were never seen.
 						Update();
@@ -88,6 +91,7 @@ namespace Solveto.Data
 					case DataIndexUpdateMode.AutoAddRemove:
 						dt.RowChanging += new System.Data.DataRowChangeEventHandler(OnRowChangingAddRemove);
 						dt.RowChanged += new System.Data.DataRowChangeEventHandler(OnRowChangedAddRemove);
+						dt.RowDeleting += new System.Data.DataRowChangeEventHandler(OnRowChangingAddRemove);
 						Update();
 						break;
 					default:
@@ -260,15 +264,18 @@ namespace Solveto.Data
 				_index.Add(key,row);
 		}
 
+		/// <summary>
+		/// Uses the row's current value, not the proposed one of an edit in progress.
+		/// </summary>
 		private void Remove(DataRow row)
 		{
 			DataColumn column = Column;
-			if(row.IsNull(column))
+			if(row.IsNull(column, DataRowVersion.Current))
 			{
 				NullRows.Remove(row);
 				return;
 			}	
-			object key = row[column];
+			object key = row[column, DataRowVersion.Current];
 			object value = _index[key];
 			if(value == null)
 				return;

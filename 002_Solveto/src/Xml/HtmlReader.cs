@@ -168,7 +168,7 @@ namespace Solveto.Xml
 			{
 				head = text;
 			}
-			Match m = reCharset.Match(text);
+			Match m = reCharset.Match(head);
 			Group g = m.Groups["charset"];
 			if (g.Success == false)
 			{
