@@ -48,7 +48,7 @@ namespace RalneRo.Tests
 			Assert.Equal("http://127.0.0.1/feed.xml", s.Url);
 			Assert.True(s.IsSubscribed);
 			Assert.Equal(new[] { "記事1", "記事2" }, s.ChannelRow.GetNewsRows().Select(r => r.title).OrderBy(t => t));
-			Assert.Single(loaded.RootChannel.ChildChannels.Where(c => c.ChannelType == ChannelType.Error));
+			Assert.Single(loaded.RootChannel.ChildChannels, c => c.ChannelType == ChannelType.Error);
 			Channel added = f.AddChild(ChannelType.Folder, "new");
 			Assert.True(added.Id > s.Id);
 

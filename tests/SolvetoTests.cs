@@ -54,6 +54,7 @@ namespace RalneRo.Tests
 			item = rss.ItemNodes[0];
 			Assert.Equal("http://c/1", rss.GetItemLink(item));
 			Assert.Equal(new DateTime(2005, 5, 6, 7, 8, 9), rss.GetItemDateTime(item).ToUniversalTime());
+			Assert.Equal("Ann", rss.GetItemCreator(item));
 		}
 
 		[Fact]
@@ -107,6 +108,12 @@ namespace RalneRo.Tests
 			Assert.Same(table.Rows[0], index["a"]);
 			Assert.Equal(new object[] { b1, b2 }, index.FindRows("b"));
 			Assert.Empty(index.FindRows("c"));
+
+			table.Rows[0]["link"] = "z";
+			Assert.Null(index["a"]);
+			Assert.Same(table.Rows[0], index["z"]);
+			b1.Delete();
+			Assert.Equal(new object[] { b2 }, index.FindRows("b"));
 		}
 
 		[Fact]
@@ -123,6 +130,22 @@ namespace RalneRo.Tests
 				Assert.Equal(PixelFormat.Format8bppIndexed, result.PixelFormat);
 				Assert.Equal(Color.Red.ToArgb(), result.GetPixel(0, 0).ToArgb());
 				Assert.Equal(Color.Blue.ToArgb(), result.GetPixel(1, 0).ToArgb());
+			}
+			using (ImageEditor editor = new ImageEditor())
+			{
+				editor.Image = new Bitmap(2, 2, PixelFormat.Format24bppRgb);
+				editor.ConvertTo(ImageEditor.ConvertMode.Adaptive8bpp);
+				Assert.Equal(Color.Black.ToArgb(), ((Bitmap)editor.Image).GetPixel(1, 1).ToArgb());
+			}
+			using (ImageEditor editor = new ImageEditor())
+			{
+				Bitmap bmp = new Bitmap(2, 2, PixelFormat.Format24bppRgb);
+				bmp.SetPixel(0, 0, Color.FromArgb(250, 5, 5));
+				editor.Image = bmp;
+				editor.ConvertTo(ImageEditor.ConvertMode.Windows8bpp);
+				Color red = ((Bitmap)editor.Image).GetPixel(0, 0);
+				Assert.Equal(PixelFormat.Format8bppIndexed, editor.Image.PixelFormat);
+				Assert.True(red.R > 200 && red.G < 60 && red.B < 60, red.ToString());
 			}
 		}
 

@@ -161,8 +161,7 @@ namespace Solveto.Xml
 				// unset, so those getters return null.
 				ChannelHtmlUrlXPath = "rss:link/@href";
 				ItemXPath = "//rss:entry";
-				// "name" has no prefix, so it only matches an element with no namespace.
-				ItemCreatorXPath = "rss:author/name";
+				ItemCreatorXPath = "rss:author/rss:name";
 				ItemDateIso8601XPath = "rss:created";
 				ItemUrlXPaths = new string[] {
 					"rss:link/@href"

@@ -19,6 +19,25 @@ namespace Solveto.Drawing.Imaging
 			}
 		}
 
+		/// <summary>
+		/// Takes the nearest colour of the Windows default palette.
+		/// </summary>
+		private static void ConvertToWindows(object sender,ImagePixelEventArgs e)
+		{
+			Color[] entries = WindowsDefault.Entries;
+			int best = int.MaxValue;
+			for(int i=0;i<entries.Length;i++)
+			{
+				int r = entries[i].R-e.Color.R, g = entries[i].G-e.Color.G, b = entries[i].B-e.Color.B;
+				int d = r*r+g*g+b*b;
+				if(d < best)
+				{
+					best = d;
+					e.ByteValue = (byte)i;
+				}
+			}
+		}
+
 		private static void ConvertToGrascale(object sender,ImagePixelEventArgs e)
 		{
 			e.ByteValue = e.ColorLuminanceByte;
@@ -118,5 +137,6 @@ namespace Solveto.Drawing.Imaging
 
 		public static ImagePixelEventHandler ImagePixelConverterToGrayScale = new ImagePixelEventHandler(ConvertToGrascale);
 		public static ImagePixelEventHandler ImagePixelConverterToWeb = new ImagePixelEventHandler(ConvertToWeb);
+		public static ImagePixelEventHandler ImagePixelConverterToWindows = new ImagePixelEventHandler(ConvertToWindows);
 	}
 }

@@ -213,8 +213,8 @@ namespace Solveto.Drawing.Imaging
 
 		public ColorPalette CreateColorPalette()
 		{
-			// Entries left over after the leaves are padded with black.
-			ColorPalette palette = ColorPalettes.CreateColorPalette(ColorCount);
+			// Entries left over after the leaves are padded with black; a palette has at least two.
+			ColorPalette palette = ColorPalettes.CreateColorPalette(System.Math.Max(ColorCount, 2));
 			Fill(palette.Entries);
 			return palette;
 		}

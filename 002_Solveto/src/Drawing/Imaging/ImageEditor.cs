@@ -281,6 +281,12 @@ namespace Solveto.Drawing.Imaging
 			{
 			case ConvertMode.None:
 				return CreateBitmap(ImageOrThrow.PixelFormat, true);
+			case ConvertMode.Windows8bpp:
+				return CreateBitmap(
+					PixelFormat.Format8bppIndexed,
+					ColorPalettes.WindowsDefault,
+					ColorPalettes.ImagePixelConverterToWindows,
+					e);
 			case ConvertMode.GrayScale8bpp:
 				return CreateBitmap(
 					PixelFormat.Format8bppIndexed,

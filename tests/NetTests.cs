@@ -1,0 +1,102 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using RalneRo.Core;
+using Solveto.Net;
+using Xunit;
+
+namespace RalneRo.Tests
+{
+	public class NetTests
+	{
+		const string Rss = "<rss version='2.0'><channel><title>Feed</title><link>http://127.0.0.1/</link>"
+			+ "<item><title>One</title><link>http://127.0.0.1/1</link><pubDate>Tue, 10 Jun 2003 04:00:00 GMT</pubDate></item>"
+			+ "<item><title>Two</title><link>http://127.0.0.1/2</link></item></channel></rss>";
+
+		static void UpdateAndWait(News news, Channel channel)
+		{
+			int done = news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title.StartsWith("更新を完了しました"));
+			channel.BeginUpdate(false);
+			for (int i = 0; i < 300; i++)
+			{
+				Thread.Sleep(50);
+				if (news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title.StartsWith("更新を完了しました")) > done)
+					return;
+			}
+			throw new TimeoutException();
+		}
+
+		[Fact]
+		public void SubscribedChannelFetchesFeedAndKeepsItemsOn304()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/feed.xml", "application/rss+xml; charset=utf-8", Rss);
+				News news = CoreTests.NewNews();
+				Channel channel = news.RootChannel.AddChild(new Uri(server.Prefix + "feed.xml"), true);
+				UpdateAndWait(news, channel);
+				Assert.Equal(new[] { "One", "Two" }, channel.ChannelRow.GetNewsRows().Select(r => r.title).OrderBy(t => t));
+				Assert.Equal("Feed", channel.Name);
+				Assert.DoesNotContain(news.ErrorChannel.ChannelRow.GetNewsRows(), r => r.subject == "エラー");
+
+				UpdateAndWait(news, channel);
+				WebHeaderCollectionAssert(server);
+				Assert.Equal(2, channel.ChannelRow.GetNewsRows().Length);
+				Assert.DoesNotContain(news.ErrorChannel.ChannelRow.GetNewsRows(), r => r.subject == "エラー");
+			}
+		}
+
+		static void WebHeaderCollectionAssert(TestHttpServer server)
+		{
+			System.Collections.Specialized.NameValueCollection last = server.Requests.Last();
+			Assert.Equal("\"" + System.Text.Encoding.UTF8.GetByteCount(Rss) + "\"", last["If-None-Match"]);
+			Assert.NotNull(last["If-Modified-Since"]);
+		}
+
+		[Fact]
+		public void RssAutoDiscoveryFindsFeedLinks()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/page.html", "text/html", "<HTML><HEAD><TITLE>p</TITLE><LINK REL=alternate TYPE=application/rss+xml HREF=/feed.xml title=Feed>"
+					+ "<link rel=stylesheet href=a.css></HEAD><BODY><p>text<br></BODY></HTML>");
+				server.Put("/none.html", "text/html", "<html><body><p>no feed</body></html>");
+				server.Put("/feed.xml", "text/xml", Rss);
+				using (WebLoader loader = new WebLoader(new Uri(server.Prefix + "page.html")))
+				{
+					XmlNode opml = loader.RssAutoDiscovery();
+					Assert.Equal(new[] { server.Prefix + "feed.xml" }, opml.SelectNodes("//outline/@xmlUrl").Cast<XmlNode>().Select(n => n.Value));
+				}
+				using (WebLoader loader = new WebLoader(new Uri(server.Prefix + "none.html")))
+					Assert.Throws<FileNotFoundException>(() => loader.RssAutoDiscovery());
+				using (WebLoader loader = new WebLoader(new Uri(server.Prefix + "feed.xml")))
+				{
+					Assert.Null(loader.RssAutoDiscovery());
+					Assert.Equal("rss", loader.GetXmlDocument().DocumentElement.Name);
+				}
+			}
+		}
+
+		[Fact]
+		public void UrlCacheEntriesRecordsFailures()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/page.html", "text/html", "<html>cached</html>");
+				UrlCacheEntries cache = new UrlCacheEntries();
+				cache.Cache(server.Prefix + "page.html");
+				cache.Cache(server.Prefix + "missing.html");
+				Hashtable entries = new Hashtable();
+				foreach (DictionaryEntry e in cache)
+					entries[e.Key] = e.Value;
+				Assert.Equal(2, cache.Count);
+				Assert.Null(entries[server.Prefix + "page.html"]);
+				Assert.IsAssignableFrom<Exception>(entries[server.Prefix + "missing.html"]);
+				Assert.Equal("<html>cached</html>", File.ReadAllText(UrlCacheEntries.GetCachePath(server.Prefix + "page.html")));
+			}
+		}
+	}
+}
