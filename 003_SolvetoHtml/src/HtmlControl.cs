@@ -617,8 +617,8 @@ namespace Solveto.Html
                 throw new ArgumentNullException("HtmlDocument");
             }
 
-            PipeStream reading;
-            PipeStream writing;
+            FileStream reading;
+            FileStream writing;
             PipeStream.Create(out reading, out writing);
             ThreadPool.QueueUserWorkItem(handler, writing);
             this.HtmlDocument.BeginLoad(reading);

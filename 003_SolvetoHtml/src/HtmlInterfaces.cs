@@ -71,6 +71,16 @@ namespace Solveto.Html {
 	
     [
        ComImport(),
+       Guid("00000112-0000-0000-C000-000000000046"),
+       InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+       ComVisible(true)
+    ]
+    internal interface IOleObject {
+        void SetClientSite([In, MarshalAs(UnmanagedType.Interface)] IOleClientSite pClientSite);
+    }
+
+    [
+       ComImport(),
        Guid("B196B288-BAB4-101A-B69C-00AA00341D07"),
        InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
        ComVisible(true)

@@ -33,7 +33,8 @@ namespace Solveto.Html {
             foreach (SHDocVw.InternetExplorer ie in windows) {
                 list.Add(new InternetExplorer(ie));
             }
-            Marshal.ReleaseComObject(windows);
+            if (Marshal.IsComObject(windows))
+                Marshal.ReleaseComObject(windows);
             return((InternetExplorer[])list.ToArray(typeof(InternetExplorer)));
         }
 
