@@ -13,7 +13,10 @@ namespace RalneRo.Tests
 			lock (typeof(TestApp))
 			{
 				if (!Application2.HasMainAssembly)
+				{
 					Application2.SetMainAssembly(typeof(TestApp).Assembly);
+					RalneRo.Core.ProductInfo.SetOemType(RalneRo.Core.OemType.None);
+				}
 			}
 		}
 	}

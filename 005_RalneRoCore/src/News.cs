@@ -7,6 +7,7 @@ using System.Text;
 using System.Web;
 using Solveto.Data;
 using Solveto.IO;
+using Solveto.Web.Mail;
 
 namespace RalneRo.Core
 {
@@ -14,7 +15,7 @@ namespace RalneRo.Core
 	/// The news data of one user: the channel tree, the items, the user settings, and the
 	/// services around them (the lock, the updater, the shared view, the log folder, the file).
 	/// </summary>
-	public class News : NewsDataSet
+	public class News : NewsDataSet, IMessageStoreFactory
 	{
 		public readonly DataLock DataLock = new DataLock();
 		public readonly User UserOptions = new User();
@@ -45,7 +46,11 @@ namespace RalneRo.Core
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
+			{
+				if (Pop3Server != null)
+					Pop3Server.Dispose();
 				Updater.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -392,6 +397,49 @@ namespace RalneRo.Core
 				News.AddNewsRow(row);
 			}
 			OnNewsItemChanged();
+		}
+		#endregion
+
+		#region Mail
+		private Pop3Server Pop3Server;
+
+		/// <summary>
+		/// Starts, restarts or stops the POP3 server as the mail options say; the limited
+		/// edition has none. The listen address is the setting "Pop3ListenAddress", else the host
+		/// name's first address.
+		/// </summary>
+		public void CheckPop3Server()
+		{
+			if (!UserOptions.IsMailEnabled || !ProductInfo.IsFullFeature)
+			{
+				if (Pop3Server != null)
+					Pop3Server.Enabled = false;
+				return;
+			}
+			if (Pop3Server == null)
+			{
+				Pop3Server server = new Pop3Server(this);
+				string address = System.Configuration.ConfigurationSettings.AppSettings["Pop3ListenAddress"];
+				if (address != null && address.Length > 0)
+					server.ListenAddress = System.Net.IPAddress.Parse(address);
+				server.ListenException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e)
+				{
+					AddError(null, "メールサーバーでエラーが発生しました", e.Exception);
+				};
+				Pop3Server = server;
+			}
+			Pop3Server.Port = UserOptions.Pop3Port;
+			Pop3Server.Enabled = true;
+		}
+
+		/// <summary>
+		/// The mailbox of a mail client: the items the mail options choose.
+		/// </summary>
+		public IMessageStore CreateMessageStore(string userName)
+		{
+			NewsMessageStore store = new NewsMessageStore(this);
+			store.UserName = userName;
+			return store;
 		}
 		#endregion
 

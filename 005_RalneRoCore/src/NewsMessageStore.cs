@@ -71,13 +71,14 @@ namespace RalneRo.Core {
 		/// <param name="markReadMsgs">ビットセットが立っていたら既読</param>
 		/// <param name="deleteMsgs">ビットセットが立っていたら削除</param>
 		public override void Update(BitArray markReadMsgs, BitArray deleteMsgs) {
-			// Only messages flagged for deletion are processed; markReadMsgs is never read.
-			// Depending on the options, a deleted message is marked read and/or has its later mark
-			// cleared.
+			// Depending on the options, a retrieved or deleted message is marked read, and a
+			// deleted one has its later mark cleared.
 			bool fIsDelete = News.UserOptions.IsMailLater;
 			bool fIsUnread = News.UserOptions.IsMailUnread;
 			for (int i = 0; i < deleteMsgs.Length; i++)
-				if (deleteMsgs[i]) {
+				if (markReadMsgs[i] && !deleteMsgs[i] && fIsUnread)
+					NewsItem.MarkRead(Rows[i], true);
+				else if (deleteMsgs[i]) {
 					NewsDataSet.NewsRow r = Rows[i];
 					if (fIsUnread)
 						NewsItem.MarkRead(r, true);

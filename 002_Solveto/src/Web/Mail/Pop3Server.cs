@@ -13,6 +13,16 @@ namespace Solveto.Web.Mail {
 		
 		public IMessageStoreFactory MessageStoreFactory;
 		
+		/// <summary>
+		/// The address to listen on; null listens on the host name's first address.
+		/// </summary>
+		public IPAddress ListenAddress;
+		
+		/// <summary>
+		/// Raised on the listen thread when listening fails; the listener then ends.
+		/// </summary>
+		public event ThreadExceptionEventHandler ListenException;
+		
 		private Thread _thread;
 		
 		private Socket Listener;
@@ -127,8 +137,10 @@ namespace Solveto.Web.Mail {
 					// Error 10004 means the blocking call was interrupted by a socket close; the
 					// loop then listens again.
 					if ((e.ErrorCode) != 10004) {
-						// exception was not caused by socket close
-						throw;
+						// exception was not caused by socket close: only the listener ends
+						if (ListenException != null)
+							ListenException(this, new ThreadExceptionEventArgs(e));
+						return;
 					}
 				}
 			}
@@ -142,10 +154,12 @@ namespace Solveto.Web.Mail {
 				throw new ArgumentNullException("MessageStoreFactory");
 			}
 			
-			// Binds only to the first address of the local host name.
-			IPHostEntry ipHostEntry = Dns.Resolve(Dns.GetHostName());
+			// Without a ListenAddress, binds only to the first address of the local host name.
+			IPAddress address = ListenAddress;
+			if (address == null)
+				address = Dns.Resolve(Dns.GetHostName()).AddressList[0];
 			
-			IPEndPoint ep = new IPEndPoint(ipHostEntry.AddressList[0], this.Port);
+			IPEndPoint ep = new IPEndPoint(address, this.Port);
 			Listener = new Socket(ep.Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 			
 			try {
