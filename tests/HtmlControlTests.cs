@@ -11,14 +11,14 @@ namespace RalneRo.Tests
 {
 	public class HtmlControlTests
 	{
-		internal static void Pump(Func<bool> done)
+		internal static void Pump(Func<bool> done, Func<string> state = null)
 		{
 			for (int i = 0; i < 500 && !done(); i++)
 			{
 				Application.DoEvents();
 				Thread.Sleep(5);
 			}
-			Assert.True(done());
+			Assert.True(done(), state == null ? null : state());
 		}
 
 		[Fact]

@@ -1,10 +1,15 @@
-using System.Reflection;
+using System;
+using System.IO;
 using ObvaDex;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RalneRo.Tests
 {
 	/// <summary>
-	/// Joins the libraries to a main assembly once per test run, as the program's start does.
+	/// Joins the libraries to the program's assembly once per test run, as the program's start
+	/// does, with the user's data in a folder of the test run.
 	/// </summary>
 	static class TestApp
 	{
@@ -12,11 +17,11 @@ namespace RalneRo.Tests
 		{
 			lock (typeof(TestApp))
 			{
-				if (!Application2.HasMainAssembly)
-				{
-					Application2.SetMainAssembly(typeof(TestApp).Assembly);
-					RalneRo.Core.ProductInfo.SetOemType(RalneRo.Core.OemType.None);
-				}
+				if (Application2.HasMainAssembly)
+					return;
+				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "RalneRo.Tests." + Guid.NewGuid()));
+				Application2.SetMainAssembly(typeof(Solveto.Startup.Startup).Assembly);
+				RalneRo.Core.ProductInfo.SetOemType(RalneRo.Core.OemType.None);
 			}
 		}
 	}

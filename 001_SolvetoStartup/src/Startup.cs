@@ -12,7 +12,7 @@ public class Startup {
 	[STAThread]
 	static void Main () {
 		// Edition must be set before the application starts running.
-		ProductInfo.SetOemType(OemType.Standard);
+		ProductInfo.SetOemType(OemType.None);
 		CommandContext.Run();
 	}
 }

@@ -46,19 +46,19 @@ namespace RalneRo.Windows
 			Text = this.Channel.Name;
 			switch (this.Channel.ChannelType)
 			{
-				case ChannelType.Standard:
-				case ChannelType.Outlook:
+				case ChannelType.Folder:
+				case ChannelType.Error:
 					ImageIndex = SelectedImageIndex = 0;
 					break;
-				case ChannelType.Category:
+				case ChannelType.Uri:
 					ImageIndex = SelectedImageIndex = 4;
 					break;
-				case ChannelType.General:
-					// General channels show a different icon depending on whether they have
+				case ChannelType.Subscribe:
+					// Subscribed channels show a different icon depending on whether they have
 					// children.
 					ImageIndex = SelectedImageIndex = Channel.HasChildren ? 2 : 3;
 					break;
-				case ChannelType.OpmlNewsItem:
+				case ChannelType.Filter:
 					ImageIndex = SelectedImageIndex = 10;
 					break;
 				default:

@@ -69,9 +69,11 @@ namespace RalneRo.Windows
 			this.News = news;
 
 			// Loading happens before MainForm exists, so Owner is still null and any load-error
-			// dialog has no owner. If the user declines, ExitThread ends the context here, before
-			// the form is shown.
+			// dialog has no owner. If the user declines, the context ends here, before the form is
+			// built, and Run returns without showing it.
 			LoadFile();
+			if (News.CurrentFile == null)
+				return;
 
 			CommandManager = global::Solveto.Windows.Forms.CommandManager.Default;
 
@@ -118,14 +120,11 @@ namespace RalneRo.Windows
 		{
 			get
 			{
-				// Any OEM type other than Large uses the small images.
+				// Every declared edition uses the small images.
 				switch (ProductInfo.OemType)
 				{
-					case OemType.Normal:
+					case OemType.None:
 						return SmallImageList;
-
-					case OemType.Large:
-						return LargeImageList;
 				}
 
 				return SmallImageList;
@@ -222,6 +221,8 @@ namespace RalneRo.Windows
 				return;
 			}
 
+			if (ctx.MainForm == null)
+				return;
 			Application2.Run(ctx);
 			// Data is saved once, after the message loop ends. SaveFile skips this when loading
 			// was abandoned, because CurrentFile is null then.
@@ -414,11 +415,11 @@ namespace RalneRo.Windows
 			cmdmgr.Add(CommandType.ViewStateAll, "すべて表示(&A)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
 				= NewsItemView.ItemViewStateValues.All;
 			cmdmgr.Add(CommandType.ViewStateUnread, "未読のみを表示(&U)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
-				= NewsItemView.ItemViewStateValues.unread;
+				= NewsItemView.ItemViewStateValues.Unread;
 			cmdmgr.Add(CommandType.ViewStateUnreadOrLater, "未読と後で読むのみを表示(&O)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
-				= NewsItemView.ItemViewStateValues.unreadOrLater;
+				= NewsItemView.ItemViewStateValues.UnreadOrLater;
 			cmdmgr.Add(CommandType.ViewStateLater, "後で読むのみを表示(&L)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
-				= NewsItemView.ItemViewStateValues.later;
+				= NewsItemView.ItemViewStateValues.Later;
 			cmdmgr.Add(CommandType.ViewDateAll, "すべての日付を表示(&0)", new EventHandler(OnViewDate), new EventHandler(OnUpdateViewDate)).Tag = TimeSpan.Zero;
 			cmdmgr.Add(CommandType.ViewDate1Day, "1 日以内のみを表示(&1)", new EventHandler(OnViewDate), new EventHandler(OnUpdateViewDate)).Tag = TimeSpan.FromDays(1);
 			cmdmgr.Add(CommandType.ViewDate7Days, "7 日以内のみを表示(&7)", new EventHandler(OnViewDate), new EventHandler(OnUpdateViewDate)).Tag = TimeSpan.FromDays(7);
@@ -699,9 +700,13 @@ namespace RalneRo.Windows
 			}
 		}
 
+		/// <summary>
+		/// Ends the message loop without closing the main window, whose Closing only hides it to
+		/// the tray; Run then saves.
+		/// </summary>
 		private void OnExit(object sender, EventArgs e)
 		{
-			Application.Exit();
+			ExitThread();
 		}
 
 		private void OnAddFolder(object sender, EventArgs e)
@@ -716,7 +721,7 @@ namespace RalneRo.Windows
 
 		private void OnAddSource(object sender, EventArgs e)
 		{
-			AddItem(ChannelType.Source);
+			AddItem(ChannelType.Uri);
 		}
 
 		private void AddItem(ChannelType type)
@@ -743,7 +748,7 @@ namespace RalneRo.Windows
 						}
 						break;
 
-					case ChannelType.Source:
+					case ChannelType.Uri:
 						{
 							Channel c = ChannelPropertyForm.AddChild(Owner, News.RootChannel);
 							if (c == null)

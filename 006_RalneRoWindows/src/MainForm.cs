@@ -190,12 +190,12 @@ namespace RalneRo.Windows
 			//メニュー・ヘルプ追加時の処理
 			switch ( ProductInfo.OemType )
 			{
-				case OemType.MultiGlue:
-				// Unknown OEM types fall back to the MultiGlue help menu.
+				case OemType.None:
+				// Unknown OEM types fall back to the standard help menu.
 				default:
 					ObvaDex.Register.AddHelpMenuItems(MainMenu, false);
 					break;
-				case OemType.TALDEVIA:
+				case OemType.Elbelia:
 					AddHelpMenuItem(new MenuItem("ヘルプ(&H)", OnHelp, Shortcut.F1));
 					AddHelpAbout();
 					break;
@@ -207,6 +207,7 @@ namespace RalneRo.Windows
 		{
 			ObvaDex.BusyState.DefaultOwner = this;
 			ObvaDex.Application2.UserAppDataRegistryFormat = "\\{0}.{1}.{2}";
+			Solveto.Net.DefaultProxy.Load();
 
 			//体験版について
 			ObvaDex.Register.TrialExpireIn = TimeSpan.FromDays(14);
@@ -241,10 +242,10 @@ namespace RalneRo.Windows
 		{
 			switch ( ProductInfo.OemType )
 			{
-				case OemType.MultiGlue:
-					// MultiGlue takes no action here; its help items are added by the library.
+				case OemType.None:
+					// The standard edition takes no action here; its help items are added by the library.
 					break;
-				case OemType.TALDEVIA:
+				case OemType.Elbelia:
 					GoToWeb("Manual/index.htm");
 					break;
 			}
@@ -545,6 +546,11 @@ namespace RalneRo.Windows
 				case '　':
 			
 					//URI入力ボックスやページ記事の INPUT には、SPACE を通常入力にする
+					TreeNode renaming = this.ChannelPanel.TreeView.SelectedNode;
+					if ( AddressTextBox.Focused || (renaming != null && renaming.IsEditing) )
+					{
+						return false;
+					}
 					try
 					{
 						mshtml.IHTMLElement activeElement = this.ViewPanel.Preview.HtmlDocument.IHTMLDocument2.activeElement;

@@ -15,7 +15,7 @@ namespace RalneRo.Windows
 	public class NewsContentView : HtmlControl
 	{
 		private const string ExpiredHtml = "<p>体験版のご利用期限を過ぎました。ご購入いただくまで、以下の機能はご利用いただけません。</p><ul>\r\n<li>オフライン用にページをキャッシュに取得する機能</li>\r\n<li>キーワードで記事をフィルターする機能</li>\r\n<li>フォルダー内の記事を一覧で表示する機能</li>\r\n<li>メール連携機能、自動既読設定機能</li>\r\n<li>保存できる記事の数は 1,000 になります</li>\r\n</ul>\r\n<p>製品版をご購入いただくと、すべての機能をご利用いただけます。</p>\r\n<p>詳細は、[ヘルプ] メニューの [製品登録] をご参照ください。</p>";
-		private const string BaseHtmlName = @"Html\Base.htm";
+		private static readonly string BaseHtmlName = Path.Combine("Html", "Base.htm");
 
 		private System.ComponentModel.IContainer components;
 		private ContextMenu ItemMenu;
@@ -574,14 +574,15 @@ namespace RalneRo.Windows
 				if (null != _base)
 					return _base;
 
-				string baseDir = Application.StartupPath;
+				// The template ships beside this part's assembly, which is the program's folder.
+				string baseDir = Path.GetDirectoryName(new Uri(typeof(NewsContentView).Assembly.CodeBase).LocalPath);
 				string path = Path.Combine(baseDir, BaseHtmlName);
 				// Falls back to the template in the source tree when it is not next to the
-				// executable; throws when neither exists. The resolved Uri is cached for the
+				// assembly; throws when neither exists. The resolved Uri is cached for the
 				// process.
 				if (!File.Exists(path))
 				{
-					path = Path.Combine(baseDir, @"..\..\..\RalneRo.Windows\Html\Base.htm");
+					path = Path.Combine(baseDir, "..", "..", "..", "RalneRo.Windows", BaseHtmlName);
 
 					if (!File.Exists(path))
 						throw new FileNotFoundException("テンプレートが見つかりません。再度セットアップを実行してみてください。");

@@ -62,12 +62,12 @@ namespace RalneRo.Windows
 			OfflineChannels.News = CommandContext.Current.News;
 			// Each tree edits one channel flag. Here, ticked folders are cached for offline
 			// reading.
-			OfflineChannels.Flags =  Core.Channel.Flags.IsNewsAlwaysCached;	//既定はキャッシュ対象
+			OfflineChannels.Flags =  Core.Channel.Flags.Offline;	//既定はキャッシュ対象
 
 			MarkReadChannels.News = CommandContext.Current.News;
 			// Here, ticked folders are the ones listed for the auto mark-read rule chosen on the
 			// same tab.
-			MarkReadChannels.Flags = Core.Channel.Flags.NotAutoMarkRead;	//既定は自動既読チェック対象外
+			MarkReadChannels.Flags = Core.Channel.Flags.AutoMarkRead;	//既定は自動既読チェック対象外
 		}
 
 		/// <summary>
@@ -657,17 +657,17 @@ namespace RalneRo.Windows
 			MailUnread.Checked = user.IsMailUnread;
 			MailLater.Checked = user.IsMailLater;
 			Pop3Port.Value = user.Pop3Port;
-			// A Lite build always keeps the mail tab. A full build hides it when mail is not
-			// enabled for the user.
+			// The standard edition always keeps the mail tab. The full-feature edition hides it
+			// when mail is not enabled for the user.
 			switch (Core.ProductInfo.OemType)
 			{
-			case Core.OemType.FullFeature:
+			case Core.OemType.Elbelia:
 				if (!user.IsMailEnabled)
 				{
 					TabControl.TabPages.Remove(MailTabPage);
 				}
 				break;
-			case Core.OemType.Lite:
+			case Core.OemType.None:
 				break;
 			}
 			TabControl.SelectedIndex = 0;

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using CommandType = RalneRo.Windows.CommandType;
+using System.Linq;
+using System.Windows.Forms;
+using mshtml;
+using RalneRo.Core;
+using RalneRo.Windows;
+using Xunit;
+
+namespace RalneRo.Tests
+{
+	/// <summary>
+	/// The program as it starts: one CommandContext with its MainForm per test run (a second
+	/// one would be a second instance).
+	/// </summary>
+	public class WindowsTests
+	{
+		static CommandContext _ctx;
+
+		static CommandContext Ctx
+		{
+			get
+			{
+				if (_ctx == null)
+				{
+					TestApp.Start();
+					_ctx = new CommandContext();
+					_ctx.MainForm.Show();
+					HtmlControlTests.Pump(() => { Idle(); return _ctx.NewsContentView.IsRenderedContent; },
+						() => _ctx.NewsContentView.LocationUrl + "|" + _ctx.SelectedChannel + "|" + _ctx.NewsContentView.IsHandleCreated + "|" + _ctx.MainForm.Visible);
+				}
+				return _ctx;
+			}
+		}
+
+		static MainForm Form { get { return Ctx.NewsMainForm; } }
+
+		static Channel AddSourceWithItems(params string[] titles)
+		{
+			News news = Ctx.News;
+			Channel source = news.RootChannel.AddChild("テスト", new Uri("http://127.0.0.1/" + Guid.NewGuid()), true);
+			for (int i = 0; i < titles.Length; i++)
+			{
+				NewsDataSet.NewsRow row = CoreTests.AddItem(news, source, titles[i], "http://127.0.0.1/" + Guid.NewGuid());
+				row.date = News.FromLocalTime(DateTime.Now.AddDays(-i * 3));
+				row.subject = ((char)('c' - i)).ToString();
+			}
+			Ctx.SelectedChannel = source;
+			Idle();
+			return source;
+		}
+
+		static void Idle()
+		{
+			for (int i = 0; i < 20; i++)
+				Application.DoEvents();
+			Application.RaiseIdle(EventArgs.Empty);
+			Application.DoEvents();
+		}
+
+		static MenuItem Menu(string text)
+		{
+			foreach (MenuItem top in Form.Menu.MenuItems)
+				foreach (MenuItem item in top.MenuItems)
+					if (item.Text == text)
+						return item;
+			throw new KeyNotFoundException(text);
+		}
+
+		static ListView List
+		{
+			get { return (ListView)Form.ViewPanel.Controls.Find("ListView", true)[0]; }
+		}
+
+		[Fact]
+		public void StartShowsMainWindowWithMenusTreeAndLog()
+		{
+			Assert.True(Form.Visible);
+			Assert.Equal(new[] { "ファイル(&F)", "編集(&E)", "表示(&V)", "ツール(&T)", "ヘルプ(&H)" }, Form.Menu.MenuItems.Cast<MenuItem>().Select(m => m.Text));
+			Assert.Equal("オフライン作業(&W)", Menu("オフライン作業(&W)").Text);
+			Assert.StartsWith("rssnews://Channel/", Form.ViewPanel.Preview.LocationUrl);
+			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			Assert.Contains("ログ", tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+		}
+
+		[Fact]
+		public void SecondStartActivatesTheFirst()
+		{
+			Form.Hide();
+			CommandContext.Run();
+			HtmlControlTests.Pump(() => Form.Visible);
+		}
+
+		[Fact]
+		public void FolderAddRenameMoveCopyDelete()
+		{
+			Channel root = Ctx.News.RootChannel;
+			Ctx.SelectedChannel = root;
+			Ctx.Execute(CommandType.AddFolder);
+			Idle();
+			Channel folder = Ctx.SelectedChannel;
+			Assert.Equal("新しいフォルダ", folder.Name);
+			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			TreeNode node = tree.SelectedNode;
+			Assert.True(node.IsEditing);
+			TextBox edit = tree.Controls.OfType<TextBox>().Single(t => t.Visible);
+			edit.Text = "名前変更";
+			node.EndEdit(false);
+			Assert.Equal("名前変更", folder.Name);
+
+			Channel other = root.AddChild(ChannelType.Folder, "移動先");
+			folder.CopyTo(other);
+			Assert.Equal("名前変更", other.ChildChannels.Single().Name);
+			folder.MoveTo(other);
+			Assert.Equal(2, other.ChildChannels.Length);
+
+			Ctx.SelectedChannel = folder;
+			tree.Focus();
+			Idle();
+			Ctx.FocusOnChannel = true;
+			Ctx.Execute(CommandType.Delete);
+			Assert.Single(other.ChildChannels);
+		}
+
+		[Fact]
+		public void ExportWritesFolderStructure()
+		{
+			Channel folder = Ctx.News.RootChannel.AddChild(ChannelType.Folder, "書き出し");
+			folder.AddChild("ソース", new Uri("http://127.0.0.1/export.xml"), true);
+			folder.AddChild(ChannelType.Filter, "キーワード");
+			System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+			doc.LoadXml(folder.GetExportString(true));
+			Assert.Equal("http://127.0.0.1/export.xml", doc.SelectSingleNode("//outline[@text='ソース']/@xmlUrl").Value);
+			Assert.NotNull(doc.SelectSingleNode("//outline[@text='キーワード']/@*[local-name()='type' and .='filter']"));
+		}
+
+		[Fact]
+		public void KeywordFilterAddedAndGatedByLicence()
+		{
+			Ctx.SelectedChannel = Ctx.News.RootChannel;
+			Ctx.Execute(CommandType.AddFilter);
+			Idle();
+			Assert.True(Ctx.SelectedChannel.IsFilter);
+			Assert.True(Ctx.NewsItemView.IsFilterDisabled);
+			Assert.Equal(0, Ctx.NewsItemView.Count);
+		}
+
+		[Fact]
+		public void ViewFiltersByStateAndDateAndSorts()
+		{
+			News news = Ctx.News;
+			news.UserOptions.IsListView = true;
+			Channel source = AddSourceWithItems("a", "b", "c");
+			NewsDataSet.NewsRow[] rows = source.ChannelRow.GetNewsRows();
+			NewsItem.MarkRead(rows[0], true);
+			NewsItem.MarkLater(rows[1], true);
+			Menu("未読のみを表示(&U)").PerformClick();
+			Assert.Equal(2, Ctx.NewsItemView.Count);
+			Menu("後で読むのみを表示(&L)").PerformClick();
+			Assert.Equal(1, Ctx.NewsItemView.Count);
+			Menu("すべて表示(&A)").PerformClick();
+			Menu("1 日以内のみを表示(&1)").PerformClick();
+			Assert.Equal(1, Ctx.NewsItemView.Count);
+			Menu("すべての日付を表示(&0)").PerformClick();
+			Menu("件名順に表示(&T)").PerformClick();
+			Idle();
+			Assert.Equal(new[] { "a", "b", "c" }, List.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Menu("分類順に表示(&S)").PerformClick();
+			Idle();
+			Assert.Equal(new[] { "c", "b", "a" }, List.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Menu("日付順に表示(&D)").PerformClick();
+		}
+
+		[Fact]
+		public void MarkCommandsAndDeleteFromList()
+		{
+			Ctx.News.UserOptions.IsListView = true;
+			Channel source = AddSourceWithItems("x", "y");
+			Idle();
+			ListView list = List;
+			Assert.Equal(2, list.Items.Count);
+			list.Focus();
+			list.Items[0].Selected = true;
+			NewsDataSet.NewsRow row = (NewsDataSet.NewsRow)list.Items[0].Tag;
+			Assert.Equal(new[] { row }, Ctx.SelectedNewsRows);
+			Ctx.Execute(CommandType.MarkRead);
+			Assert.False(NewsItem.IsUnread(row));
+			Ctx.Execute(CommandType.MarkUnread);
+			Assert.True(NewsItem.IsUnread(row));
+			Ctx.Execute(CommandType.MarkLater);
+			Assert.True(NewsItem.IsLater(row));
+			Ctx.Execute(CommandType.MarkLater);
+			Assert.False(NewsItem.IsLater(row));
+			Ctx.Execute(CommandType.MarkReadUnselected);
+			Assert.True(NewsItem.IsUnread(row));
+			Assert.False(NewsItem.IsUnread((NewsDataSet.NewsRow)list.Items[1].Tag));
+			Assert.True(Ctx.FocusOnList);
+			Ctx.Execute(CommandType.Delete);
+			Idle();
+			Assert.Single(source.ChannelRow.GetNewsRows());
+			Assert.Single(list.Items.Cast<ListViewItem>());
+		}
+
+		[Fact]
+		public void WebViewCheckboxMarksRead()
+		{
+			Ctx.News.UserOptions.IsListView = true;
+			Channel source = AddSourceWithItems("web");
+			Ctx.Execute(CommandType.WebView);
+			Idle();
+			Assert.True(Form.ViewPanel.IsWebView);
+			NewsContentView view = Form.ViewPanel.Preview;
+			IHTMLElement box = null;
+			HtmlControlTests.Pump(() =>
+			{
+				Idle();
+				if (!view.IsRenderedContent || view.HtmlDocument == null)
+					return false;
+				box = ((IHTMLElementCollection)view.HtmlDocument.IHTMLDocument2.all.tags("input")).Cast<IHTMLElement>()
+					.FirstOrDefault(e => (string)e.getAttribute("NGCmd", 2) == "MarkRead");
+				return box != null;
+			}, () => view.LocationUrl + " " + Ctx.SelectedChannel.Name + " " + view.BodyInnerHtml);
+			NewsDataSet.NewsRow row = source.ChannelRow.GetNewsRows().Single();
+			Assert.True(NewsItem.IsUnread(row));
+			box.click();
+			Assert.False(NewsItem.IsUnread(row));
+			Ctx.News.UserOptions.IsListView = true;
+		}
+
+		[Fact]
+		public void OptionsOkSavesSettings()
+		{
+			User user = Ctx.News.UserOptions;
+			bool old = user.IsLogAsUnread;
+			using (OptionsForm options = new OptionsForm())
+			{
+				options.Show();
+				((CheckBox)options.Controls.Find("chkLogAsUnread", true)[0]).Checked = !old;
+				((NumericUpDown)options.Controls.Find("Pop3Port", true)[0]).Value = 1010;
+				((Button)options.Controls.Find("bOK", true)[0]).PerformClick();
+			}
+			Assert.Equal(!old, user.IsLogAsUnread);
+			Assert.Equal(1010, user.Pop3Port);
+		}
+
+		[Fact]
+		public void ExitEndsTheLoopWhileClosingHides()
+		{
+			Form.Close();
+			Assert.False(Form.Visible);
+			Assert.False(Form.IsDisposed);
+			Form.Show();
+			bool exited = false;
+			Ctx.ThreadExit += delegate { exited = true; };
+			Menu("終了(&X)").PerformClick();
+			Assert.True(exited);
+		}
+	}
+}
