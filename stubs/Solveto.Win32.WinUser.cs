@@ -120,7 +120,7 @@ namespace Solveto.Win32
 					lines = File.ReadAllText(path).Split('\n');
 					pid = int.Parse(name[0]);
 					if (pid != ProcessId)
-						Process.GetProcessById(pid).Dispose();
+						new TcpClient("127.0.0.1", int.Parse(lines[1])).Close();
 				}
 				catch (Exception)
 				{

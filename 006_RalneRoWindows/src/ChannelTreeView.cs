@@ -25,7 +25,9 @@ namespace RalneRo.Windows
 
         protected override void Dispose(bool disposing)
         {
-            this.CommandContext = null;
+            // Only an explicit Dispose unhooks; a finalizer must not touch other objects.
+            if(disposing)
+                this.CommandContext = null;
             base.Dispose (disposing);
         }
 
