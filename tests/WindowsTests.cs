@@ -229,6 +229,17 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void SpaceTypesInTheAddressBox()
+		{
+			TextBox address = (TextBox)Form.Controls.Find("AddressTextBox", true)[0];
+			Form.Activate();
+			address.Focus();
+			Idle();
+			Assert.True(address.Focused);
+			Assert.False(Form.HandleGlobalKey(' '));
+		}
+
+		[Fact]
 		public void OptionsOkSavesSettings()
 		{
 			User user = Ctx.News.UserOptions;
