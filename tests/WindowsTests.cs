@@ -7,6 +7,8 @@ using mshtml;
 using RalneRo.Core;
 using RalneRo.Windows;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace RalneRo.Tests
 {
@@ -14,6 +16,7 @@ namespace RalneRo.Tests
 	/// The program as it starts: one CommandContext with its MainForm per test run (a second
 	/// one would be a second instance).
 	/// </summary>
+	[TestCaseOrderer("RalneRo.Tests.ExitLastOrderer", "RalneRo.Tests")]
 	public class WindowsTests
 	{
 		static CommandContext _ctx;
@@ -256,16 +259,27 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
-		public void ExitEndsTheLoopWhileClosingHides()
+		public void ExitQuitsWhileClosingHides()
 		{
 			Form.Close();
 			Assert.False(Form.Visible);
 			Assert.False(Form.IsDisposed);
 			Form.Show();
-			bool exited = false;
-			Ctx.ThreadExit += delegate { exited = true; };
+			Idle();
 			Menu("終了(&X)").PerformClick();
-			Assert.True(exited);
+			Assert.False(Form.Visible);
+			Assert.NotNull(ObvaDex.Application2.UserAppDataRegistry.GetValue("Position"));
+		}
+	}
+
+	/// <summary>
+	/// Runs the test that quits the program last.
+	/// </summary>
+	public class ExitLastOrderer : ITestCaseOrderer
+	{
+		public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+		{
+			return testCases.OrderBy(t => t.TestMethod.Method.Name == "ExitQuitsWhileClosingHides");
 		}
 	}
 }

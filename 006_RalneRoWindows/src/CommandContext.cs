@@ -700,13 +700,22 @@ namespace RalneRo.Windows
 			}
 		}
 
+		private bool _IsExiting = false;
 		/// <summary>
-		/// Ends the message loop without closing the main window, whose Closing only hides it to
-		/// the tray; Run then saves.
+		/// True once File > Exit quits; the main window then closes instead of hiding.
 		/// </summary>
+		public bool IsExiting
+		{
+			get
+			{
+				return _IsExiting;
+			}
+		}
+
 		private void OnExit(object sender, EventArgs e)
 		{
-			ExitThread();
+			_IsExiting = true;
+			Application.Exit();
 		}
 
 		private void OnAddFolder(object sender, EventArgs e)

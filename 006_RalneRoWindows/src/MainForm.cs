@@ -502,9 +502,9 @@ namespace RalneRo.Windows
 		
 		protected override void OnClosing(CancelEventArgs e)
 		{
-			// Unless the session is ending, closing only minimizes and hides to the tray and
-			// cancels the close, so the window can come back from the tray icon.
-			if ( !SessionState.IsEnding )
+			// Unless the session is ending or File > Exit quits, closing only minimizes and hides
+			// to the tray and cancels the close, so the window can come back from the tray icon.
+			if ( !SessionState.IsEnding && !this.CommandContext.IsExiting )
 			{
 				WindowState = FormWindowState.Minimized;
 				this.Hide();
@@ -513,6 +513,12 @@ namespace RalneRo.Windows
 				// Data is saved on every hide, because a close that ends the session never takes
 				// this branch.
 				this.CommandContext.SaveFile();
+			}
+			else
+			{
+				// Mono's Application.Exit closes the form without Closed, where the position
+				// would otherwise be saved.
+				FormStateSaver.Save();
 			}
 			base.OnClosing(e);
 		}
