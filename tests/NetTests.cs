@@ -57,6 +57,28 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void OpmlSourceImportsAndSyncsItsChannels()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/feed.xml", "text/xml", Rss);
+				server.Put("/list.opml", "text/xml", "<opml version='1.0'><head><title>List</title></head><body>"
+					+ "<outline text='Feed' xmlUrl='" + server.Prefix + "feed.xml'/><outline text='Gone' xmlUrl='" + server.Prefix + "gone.xml'/>"
+					+ "<outline text='Folder'><outline text='Inner' xmlUrl='" + server.Prefix + "feed.xml?inner'/></outline></body></opml>");
+				News news = CoreTests.NewNews();
+				Channel list = news.RootChannel.AddChild(new Uri(server.Prefix + "list.opml"), true);
+				UpdateAndWait(news, list);
+				Assert.Equal(new[] { "Feed", "Folder", "Gone" }, list.ChildChannels.Select(c => c.Name).OrderBy(n => n));
+				Assert.Equal("Inner", list.FindChild(ChannelType.Folder, "Folder").ChildChannels.Single().Name);
+
+				server.Put("/list.opml", "text/xml", "<opml version='1.0'><head><title>List</title></head><body>"
+					+ "<outline text='Feed' xmlUrl='" + server.Prefix + "feed.xml'/></body></opml>");
+				UpdateAndWait(news, list);
+				Assert.Equal(new[] { "Feed" }, list.ChildChannels.Select(c => c.Name));
+			}
+		}
+
+		[Fact]
 		public void RssAutoDiscoveryFindsFeedLinks()
 		{
 			using (TestHttpServer server = new TestHttpServer())
