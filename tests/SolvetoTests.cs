@@ -235,5 +235,47 @@ namespace RalneRo.Tests
 				Assert.Equal(new Rectangle(30, 40, 320, 240), form.Bounds);
 			}
 		}
+
+		[Fact]
+		public void XmlIdentityPathsExifAndTraceHelpers()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<a x='1'><b>text</b></a>");
+			Assert.Contains("<a x=\"1\"><b>text</b></a>", IdentityXslTransform.ToString(doc.CreateNavigator()));
+
+			Assert.True(IOUtilities.IsParentOf("/a", "/a/b"));
+			Assert.False(IOUtilities.IsParentOf("/a", "/ab"));
+			Assert.Equal("a_b_c_", IOUtilities.ReplaceInvalidPathChars("a/b?c*"));
+			Assert.Equal(new DateTime(2004, 5, 31, 14, 22, 10), Exif.GetDateTimeValue("2004:05:31 14:22:10"));
+
+			System.IO.StringWriter trace = new System.IO.StringWriter();
+			System.Diagnostics.TextWriterTraceListener listener = new System.Diagnostics.TextWriterTraceListener(trace);
+			System.Diagnostics.Trace.Listeners.Add(listener);
+			try
+			{
+				using (new Solveto.Diagnostics.TraceTime("Work", "Test"))
+					Thread.Sleep(20);
+				listener.Flush();
+			}
+			finally
+			{
+				System.Diagnostics.Trace.Listeners.Remove(listener);
+			}
+			Assert.Contains("Work.Begin", trace.ToString());
+			Assert.Contains("Work.End", trace.ToString());
+		}
+
+		[Fact]
+		public void ThreadedApplicationShowsSplashOnItsOwnThread()
+		{
+			using (ThreadedApplication splash = new ThreadedApplication("起動しています..."))
+			{
+				Form form = splash.MainForm;
+				Assert.IsType<SimpleMessageForm>(form);
+				for (int i = 0; i < 100 && ((SimpleMessageForm)form).LabelText != "起動しています..."; i++)
+					Thread.Sleep(20);
+				Assert.Equal("起動しています...", ((SimpleMessageForm)form).LabelText);
+			}
+		}
 	}
 }
