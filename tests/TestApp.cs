@@ -9,7 +9,8 @@ namespace RalneRo.Tests
 {
 	/// <summary>
 	/// Joins the libraries to the program's assembly once per test run, as the program's start
-	/// does, with the user's data in a folder of the test run.
+	/// does, with the user's data in a folder of the test run and settings under a registry key
+	/// of the tests.
 	/// </summary>
 	static class TestApp
 	{
@@ -20,6 +21,7 @@ namespace RalneRo.Tests
 				if (Application2.HasMainAssembly)
 					return;
 				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "RalneRo.Tests." + Guid.NewGuid()));
+				Application2.NeutralCompanyName = "RalneRo.Tests";
 				Application2.SetMainAssembly(typeof(Solveto.Startup.Startup).Assembly);
 				RalneRo.Core.ProductInfo.SetOemType(RalneRo.Core.OemType.None);
 			}
