@@ -122,7 +122,7 @@ namespace RalneRo.Core
 		{
 			if (CurrentFile == null)
 				return;
-			using (DataLock.AcquireReaderLock())
+			using (DataLock.AcquireWriterLock())
 			{
 				UserOptions.Save();
 				TransactionalFileStream stm = new TransactionalFileStream(CurrentFile);
