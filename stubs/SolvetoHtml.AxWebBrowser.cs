@@ -142,16 +142,14 @@ namespace AxSHDocVw
 		{
 			if (historyIndex <= 0)
 				throw new COMException("No page to go back to", unchecked((int)0x80004005));
-			int index = historyIndex - 1;
-			Post(delegate { Navigate((string)history[index], index, 0, null, null, null); });
+			NavigateHistory(historyIndex - 1);
 		}
 
 		public void GoForward()
 		{
 			if (historyIndex < 0 || historyIndex >= history.Count - 1)
 				throw new COMException("No page to go forward to", unchecked((int)0x80004005));
-			int index = historyIndex + 1;
-			Post(delegate { Navigate((string)history[index], index, 0, null, null, null); });
+			NavigateHistory(historyIndex + 1);
 		}
 
 		public void Stop()
@@ -161,7 +159,12 @@ namespace AxSHDocVw
 		public void Refresh2(ref object Level)
 		{
 			if (historyIndex >= 0)
-				Post(delegate { Navigate((string)history[historyIndex], historyIndex, 0, null, null, null); });
+				NavigateHistory(historyIndex);
+		}
+
+		private void NavigateHistory(int index)
+		{
+			Post(delegate { Navigate((string)history[index], index, 0, null, null, null); });
 		}
 
 		public void ExecWB(OLECMDID cmdID, OLECMDEXECOPT cmdexecopt, ref object pvaIn, ref object pvaOut)

@@ -44,7 +44,6 @@ namespace mshtml
 		IHTMLElement parentElement { get; }
 		IHTMLStyle style { get; }
 		object getAttribute(string strAttributeName, int lFlags);
-		void setAttribute(string strAttributeName, object AttributeValue, int lFlags);
 		int offsetLeft { get; }
 		int offsetTop { get; }
 		int offsetWidth { get; }
@@ -62,7 +61,6 @@ namespace mshtml
 
 	public interface IHTMLAnchorElement
 	{
-		string href { get; }
 		string target { get; set; }
 	}
 
@@ -397,7 +395,6 @@ namespace mshtml
 		}
 
 		public object getAttribute(string strAttributeName, int lFlags) { return Attribute(strAttributeName); }
-		public void setAttribute(string strAttributeName, object AttributeValue, int lFlags) { SetAttribute(strAttributeName, Convert.ToString(AttributeValue)); }
 
 		public int offsetLeft { get { return 0; } }
 		public int offsetTop { get { return 0; } }

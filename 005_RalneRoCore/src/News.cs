@@ -55,7 +55,7 @@ namespace RalneRo.Core
 		}
 
 		#region File
-		public static string DefaultFile
+		private static string DefaultFile
 		{
 			get
 			{

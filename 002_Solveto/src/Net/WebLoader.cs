@@ -80,6 +80,25 @@ namespace Solveto.Net
 		}
 
 		/// <summary>
+		/// The encoding the response's charset names; null when it names none or one unknown.
+		/// </summary>
+		private Encoding ResponseEncoding
+		{
+			get
+			{
+				ContentType type = ContentType;
+				try
+				{
+					return type != null ? type.Encoding : null;
+				}
+				catch (ArgumentException)
+				{
+					return null;
+				}
+			}
+		}
+
+		/// <summary>
 		/// The response as XML, in the charset of the response when it names one, else in the
 		/// encoding the document declares.
 		/// </summary>
@@ -87,16 +106,7 @@ namespace Solveto.Net
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
-			ContentType type = ContentType;
-			Encoding encoding = null;
-			try
-			{
-				if (type != null)
-					encoding = type.Encoding;
-			}
-			catch (ArgumentException)
-			{
-			}
+			Encoding encoding = ResponseEncoding;
 			if (encoding != null)
 				doc.Load(new StreamReader(new MemoryStream(Content), encoding));
 			else
@@ -132,16 +142,7 @@ namespace Solveto.Net
 		{
 			if (!IsHtml)
 				return null;
-			Encoding encoding = null;
-			ContentType type = ContentType;
-			try
-			{
-				if (type != null)
-					encoding = type.Encoding;
-			}
-			catch (ArgumentException)
-			{
-			}
+			Encoding encoding = ResponseEncoding;
 			if (encoding == null)
 				encoding = HtmlReader.GetHtmlEncoding(Content, Encoding.UTF8);
 			XmlDocument html;

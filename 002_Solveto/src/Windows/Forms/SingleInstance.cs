@@ -7,7 +7,7 @@ namespace Solveto.Windows.Forms
 	/// One running instance of a program per user: the first instance's hidden window receives
 	/// what later instances send it.
 	/// </summary>
-	public class SingleInstance : IDisposable
+	public class SingleInstance
 	{
 		private readonly DataSenderWindow Window;
 		private readonly bool _isCreated = true;
@@ -26,11 +26,6 @@ namespace Solveto.Windows.Forms
 				return;
 			WinUser.SetWindowText(Window.Handle, name);
 			Window.DataReceived += handler;
-		}
-
-		public void Dispose()
-		{
-			Window.Dispose();
 		}
 
 		/// <summary>
