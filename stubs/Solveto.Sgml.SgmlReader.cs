@@ -1,6 +1,7 @@
 // Stand-in for SgmlReader, the open-source SGML/HTML reader that HtmlReader derives from, which
 // no registry here serves. The HTML is parsed by HtmlAgilityPack and written out as well-formed
-// XML, which an inner XmlReader then reads; the XmlReader members delegate to it.
+// XML, which an inner XmlReader then reads; the XmlReader members delegate to it. Character
+// references in text are read as their characters, and the title as text.
 using System;
 using System.IO;
 using System.Xml;
@@ -21,6 +22,12 @@ namespace Solveto.Sgml
 		private XmlReader inner;
 		private readonly NameTable nameTable = new NameTable();
 
+		static SgmlReader()
+		{
+			// HtmlAgilityPack writes <title> as script-like CDATA in XML; the title is text.
+			HtmlAgilityPack.HtmlNode.ElementsFlags.Remove("title");
+		}
+
 		private XmlReader Inner
 		{
 			get
@@ -32,6 +39,11 @@ namespace Solveto.Sgml
 					html.OptionOutputUpperCase = ToUpper;
 					html.OptionDefaultStreamEncoding = System.Text.Encoding.UTF8;
 					html.Load(InputStream);
+					// Character references in text read as the characters they stand for; the XML
+					// output escapes again what needs it.
+					foreach (HtmlAgilityPack.HtmlNode node in html.DocumentNode.Descendants())
+						if (node.NodeType == HtmlAgilityPack.HtmlNodeType.Text && !HtmlAgilityPack.HtmlNode.IsCDataElement(node.ParentNode.Name))
+							((HtmlAgilityPack.HtmlTextNode)node).Text = HtmlAgilityPack.HtmlEntity.DeEntitize(((HtmlAgilityPack.HtmlTextNode)node).Text);
 					StringWriter xml = new StringWriter();
 					html.Save(xml);
 					XmlReaderSettings settings = new XmlReaderSettings();

@@ -21,6 +21,14 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void TitleAndEntitiesReadAsTheirCharacters()
+		{
+			XmlDocument doc = HtmlReader.CreateXmlDocumentFromString("<html><head><title>Loose</title></head><body><p>caf&eacute;&nbsp;&#x3042;<br>x</body></html>");
+			Assert.Equal("Loose", doc.SelectSingleNode("//title").InnerText);
+			Assert.Equal("caf\u00e9\u00a0\u3042x", doc.SelectSingleNode("//p").InnerText);
+		}
+
+		[Fact]
 		public void ShiftJisPageDecodesByMetaCharset()
 		{
 			string html = "<html><head><meta http-equiv='Content-Type' content='text/html; charset=Shift_JIS'></head><body><p>日本語</p></body></html>";

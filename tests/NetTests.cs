@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Xml;
 using RalneRo.Core;
@@ -75,6 +77,49 @@ namespace RalneRo.Tests
 					+ "<outline text='Feed' xmlUrl='" + server.Prefix + "feed.xml'/></body></opml>");
 				UpdateAndWait(news, list);
 				Assert.Equal(new[] { "Feed" }, list.ChildChannels.Select(c => c.Name));
+			}
+		}
+
+		static string Items(string item, char kind, string dateFormat)
+		{
+			StringBuilder items = new StringBuilder();
+			for (int i = 1; i <= 300; i++)
+				items.AppendFormat(item, kind + i.ToString(), ItemDate(kind, i).ToString(dateFormat, CultureInfo.InvariantCulture));
+			return items.ToString();
+		}
+
+		static DateTime ItemDate(char kind, int i)
+		{
+			return new DateTime(2000 + "abg".IndexOf(kind), 1, 1).AddHours(i);
+		}
+
+		[Fact]
+		public void UpdateAllKeepsEachItemWithItsFeed()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/rss2.xml", "text/xml", "<rss version='2.0'><channel><title>R2</title>"
+					+ Items("<item><title>{0}</title><link>http://127.0.0.1/{0}</link><pubDate>{1}</pubDate></item>", 'a', "r") + "</channel></rss>");
+				server.Put("/rss1.xml", "text/xml", "<rdf:RDF xmlns:rdf='http://www.w3.org/1999/02/22-rdf-syntax-ns#' xmlns='http://purl.org/rss/1.0/' xmlns:dc='http://purl.org/dc/elements/1.1/'><channel><title>R1</title></channel>"
+					+ Items("<item><title>{0}</title><link>http://127.0.0.1/{0}</link><dc:date>{1}</dc:date></item>", 'b', "yyyy-MM-dd'T'HH:mm:ss'Z'") + "</rdf:RDF>");
+				server.Put("/atom.xml", "text/xml", "<feed version='0.3' xmlns='http://purl.org/atom/ns#'><title>A03</title>"
+					+ Items("<entry><title>{0}</title><link href='http://127.0.0.1/{0}'/><created>{1}</created><author><name>Ann</name></author></entry>", 'g', "yyyy-MM-dd'T'HH:mm:ss'Z'") + "</feed>");
+				// The rows are built on the updater's threads at once; a race shows in some rounds.
+				for (int round = 0; round < 20; round++)
+				{
+					News news = CoreTests.NewNews();
+					foreach (string feed in new[] { "rss2.xml", "rss1.xml", "atom.xml" })
+						news.RootChannel.AddChild(new Uri(server.Prefix + feed), true);
+					UpdateAndWait(news, news.RootChannel);
+					NewsDataSet.NewsRow[] items = news.News.Rows.Cast<NewsDataSet.NewsRow>().Where(r => r.ChannelId != news.ErrorChannel.Id).ToArray();
+					Assert.Equal(900, items.Length);
+					foreach (NewsDataSet.NewsRow row in items)
+					{
+						Assert.Equal("R2 R1 A03".Split()["abg".IndexOf(row.title[0])], news.FindChannel(row.ChannelId).Name);
+						Assert.Equal("http://127.0.0.1/" + row.title, row.link);
+						Assert.Equal(ItemDate(row.title[0], int.Parse(row.title.Substring(1))), row.date);
+					}
+				}
 			}
 		}
 

@@ -164,6 +164,28 @@ namespace RalneRo.Tests
 			Assert.Equal(2, runs);
 		}
 
+		[Fact]
+		public void CommandManagerUpdatesOnlyOnItsOwnThread()
+		{
+			CommandManager manager = new CommandManager();
+			Thread updatedOn = null;
+			manager.Add("Update", "更新", delegate { }, delegate { updatedOn = Thread.CurrentThread; });
+			// The splash screen's message loop on its own thread: Mono raises Idle there too.
+			Thread idleOn = null;
+			EventHandler idle = delegate { idleOn = Thread.CurrentThread; };
+			using (ThreadedApplication splash = new ThreadedApplication("起動しています..."))
+			{
+				Application.Idle += idle;
+				for (int i = 0; i < 250 && idleOn == null; i++)
+					Thread.Sleep(20);
+				Application.Idle -= idle;
+			}
+			Assert.NotNull(idleOn);
+			Assert.Null(updatedOn);
+			Application.RaiseIdle(EventArgs.Empty);
+			Assert.Same(Thread.CurrentThread, updatedOn);
+		}
+
 		class CountingNode : DelayedTreeNode
 		{
 			public int Fills;

@@ -48,28 +48,36 @@ namespace RalneRo.Tests
 				HttpListenerContext ctx;
 				try { ctx = Listener.GetContext(); }
 				catch (Exception) { return; }
-				HttpListenerResponse response = ctx.Response;
-				KeyValuePair<string, byte[]> page;
-				bool found;
-				lock (Pages)
-				{
-					Requests.Add(ctx.Request.Headers);
-					found = Pages.TryGetValue(ctx.Request.Url.AbsolutePath, out page);
-				}
-				string etag = "\"" + (found ? page.Value.Length : 0) + "\"";
-				if (!found)
-					response.StatusCode = 404;
-				else if (ctx.Request.Headers["If-None-Match"] == etag)
-					response.StatusCode = 304;
-				else
-				{
-					response.ContentType = page.Key;
-					response.AddHeader("ETag", etag);
-					response.AddHeader("Last-Modified", "Tue, 10 Jun 2003 04:00:00 GMT");
-					response.OutputStream.Write(page.Value, 0, page.Value.Length);
-				}
-				response.Close();
+				ThreadPool.QueueUserWorkItem(delegate { Answer(ctx); });
 			}
+		}
+
+		/// <summary>
+		/// Requests are answered at once, each on a thread of its own.
+		/// </summary>
+		private void Answer(HttpListenerContext ctx)
+		{
+			HttpListenerResponse response = ctx.Response;
+			KeyValuePair<string, byte[]> page;
+			bool found;
+			lock (Pages)
+			{
+				Requests.Add(ctx.Request.Headers);
+				found = Pages.TryGetValue(ctx.Request.Url.AbsolutePath, out page);
+			}
+			string etag = "\"" + (found ? page.Value.Length : 0) + "\"";
+			if (!found)
+				response.StatusCode = 404;
+			else if (ctx.Request.Headers["If-None-Match"] == etag)
+				response.StatusCode = 304;
+			else
+			{
+				response.ContentType = page.Key;
+				response.AddHeader("ETag", etag);
+				response.AddHeader("Last-Modified", "Tue, 10 Jun 2003 04:00:00 GMT");
+				response.OutputStream.Write(page.Value, 0, page.Value.Length);
+			}
+			response.Close();
 		}
 
 		public void Dispose()

@@ -1724,10 +1724,13 @@ namespace RalneRo.Core
 			ArrayList	items = new ArrayList();
 
 			News news = News;
-			foreach (XmlNode item in rss.ItemNodes) {
-				NewsDataSet.NewsRow row = ReadNewsItem(rss, item);
-				if (row != null) {
-					items.Add(row);
+			// 追加前の行もテーブルの共有の記録領域に書き込むので、書き込みロックの中で作成する
+			using (news.DataLock.AcquireWriterLock()) {
+				foreach (XmlNode item in rss.ItemNodes) {
+					NewsDataSet.NewsRow row = ReadNewsItem(rss, item);
+					if (row != null) {
+						items.Add(row);
+					}
 				}
 			}
 

@@ -680,8 +680,9 @@ namespace RalneRo.Windows
 		{
 			Form mf = MainForm;
 			// While the main form is hidden or minimized, flags keep accumulating. They are
-			// delivered together once the window is visible again.
-			if (mf == null || !mf.Visible || mf.WindowState == FormWindowState.Minimized)
+			// delivered together once the window is visible again. Mono raises Idle on the splash
+			// screen's thread too; they are delivered only on the main form's thread.
+			if (mf == null || mf.InvokeRequired || !mf.Visible || mf.WindowState == FormWindowState.Minimized)
 				return;
 
 			FireDelayedChangedEvent();
@@ -1025,17 +1026,20 @@ namespace RalneRo.Windows
 		}
 
 		/// <summary>
-		/// The data changed under an operation. After reporting this, the selection falls back to
-		/// the root, so the stale channel is dropped.
+		/// The data changed under an operation. The selection falls back to the root before this
+		/// is reported, so the stale channel is dropped and the box's idle passes don't report it
+		/// again.
 		/// </summary>
 		public void OnRowNotInRowError(RowNotInTableException err)
 		{
 			Form mf = MainForm;
+			// The stale channel's row can't be read, so it is dropped without comparing it.
+			_SelectedChannel = null;
+			SelectedChannel = News.RootChannel;
 			Application2.ShowError(
 				mf,
 				"データに変更があったため処理を完了できませんでした。\r\n\r\n再度実行してみてください。",
 				err);
-			SelectedChannel = News.RootChannel;
 		}
 
 		private void OnDelete(object sender, EventArgs e)

@@ -27,15 +27,15 @@ namespace Solveto.Win32
 		public static extern uint GetTempFileName(string lpPathName, string lpPrefixString, uint uUnique, StringBuilder lpTempFileName);
 
 		[DllImport("kernel32", SetLastError=true)]
-		public static extern bool CreatePipe(out IntPtr hReadPipe, out IntPtr hWritePipe, object lpPipeAttributes, int nSize);
+		public static extern bool CreatePipe(out IntPtr hReadPipe, out IntPtr hWritePipe, [MarshalAs(UnmanagedType.AsAny)] object lpPipeAttributes, int nSize);
 
 		[DllImport("kernel32", SetLastError=true, CharSet=CharSet.Auto)]
-		public static extern IntPtr CreateNamedPipe(string lpName, PipeAccess dwOpenMode, PipeMode dwPipeMode, uint nMaxInstances, uint nOutBufferSize, uint nInBufferSize, uint nDefaultTimeOut, object lpSecurityAttributes);
+		public static extern IntPtr CreateNamedPipe(string lpName, PipeAccess dwOpenMode, PipeMode dwPipeMode, uint nMaxInstances, uint nOutBufferSize, uint nInBufferSize, uint nDefaultTimeOut, [MarshalAs(UnmanagedType.AsAny)] object lpSecurityAttributes);
 
 		[DllImport("kernel32", SetLastError=true)]
-		public static extern bool ConnectNamedPipe(IntPtr hNamedPipe, object lpOverlapped);
+		public static extern bool ConnectNamedPipe(IntPtr hNamedPipe, [MarshalAs(UnmanagedType.AsAny)] object lpOverlapped);
 
 		[DllImport("kernel32", SetLastError=true, CharSet=CharSet.Auto)]
-		public static extern int FormatMessage(int dwFlags, object lpSource, int dwMessageId, int dwLanguageId, StringBuilder lpBuffer, int nSize, object Arguments);
+		public static extern int FormatMessage(int dwFlags, [MarshalAs(UnmanagedType.AsAny)] object lpSource, int dwMessageId, int dwLanguageId, StringBuilder lpBuffer, int nSize, [MarshalAs(UnmanagedType.AsAny)] object Arguments);
 	}
 }

@@ -13,6 +13,7 @@ namespace Solveto.Windows.Forms
 		private static CommandManager _default;
 		private Hashtable Command = new Hashtable();
 		private Hashtable ByControl = new Hashtable();
+		private readonly System.Threading.Thread Thread = System.Threading.Thread.CurrentThread;
 
 		public CommandManager()
 		{
@@ -166,10 +167,13 @@ namespace Solveto.Windows.Forms
 		}
 
 		/// <summary>
-		/// Update handlers run on every idle pass, so they must stay cheap.
+		/// Update handlers run on every idle pass, so they must stay cheap. Mono raises Idle on
+		/// every thread's message loop; the updates run only on the thread that made the manager.
 		/// </summary>
 		private void OnIdle(object sender, EventArgs e)
 		{
+			if (System.Threading.Thread.CurrentThread != Thread)
+				return;
 			foreach (Command cmd in Command.Values)
 				cmd.OnUpdate(e);
 		}
