@@ -1,15 +1,17 @@
 // Stand-in for AxSHDocVw.AxWebBrowser, the Windows Forms host of Internet Explorer's WebBrowser
 // ActiveX control, which this machine lacks (no COM, no Internet Explorer; Mono's AxHost throws
-// on Linux, so this is a plain Control). It is not a browser: it keeps a history, loads file:
-// and about:blank pages (and what the client site's TranslateUrl maps a URL to) into the
-// HTMLDocument stand-in, and raises the control's events in the browser's order, one step per
-// posted message: BeforeNavigate2, NavigateComplete2, TitleChange, DocumentComplete,
-// CommandStateChange (through the advised sink), StatusTextChange. It paints the page's text.
+// on Linux, so this is a plain Control). It is not a browser: it keeps a history, loads file:,
+// http:, https: and about:blank pages (and what the client site's TranslateUrl maps a URL to)
+// into the HTMLDocument stand-in, follows clicked links, and raises the control's events in the
+// browser's order, one step per posted message: BeforeNavigate2, NavigateComplete2, TitleChange,
+// DocumentComplete, CommandStateChange (through the advised sink), StatusTextChange. It paints
+// the page's text.
 using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -223,6 +225,7 @@ namespace AxSHDocVw
 				if (document != null)
 					document.Changed -= new EventHandler(OnDocumentChanged);
 				document = loaded;
+				document.Browser = this;
 				document.Changed += new EventHandler(OnDocumentChanged);
 				locationUrl = url;
 				Invalidate();
@@ -263,8 +266,22 @@ namespace AxSHDocVw
 		}
 
 		/// <summary>
-		/// The HTML of url, after the client site's TranslateUrl: a file's text, else an empty
-		/// page.
+		/// A clicked link: "_blank" asks for a new window, any other target opens it here.
+		/// </summary>
+		internal void FollowLink(string url, string target)
+		{
+			if (target == "_blank")
+			{
+				if (NewWindow2 != null)
+					NewWindow2(this, new DWebBrowserEvents2_NewWindow2Event());
+				return;
+			}
+			Post(delegate { Navigate(url, -1, 0, target != null && target.Length > 0 ? target : null, null, null); });
+		}
+
+		/// <summary>
+		/// The HTML of url, after the client site's TranslateUrl: a file's text, or an http: or
+		/// https: page in its charset, else an empty page.
 		/// </summary>
 		private string Load(string url)
 		{
@@ -274,6 +291,10 @@ namespace AxSHDocVw
 				Uri uri;
 				if (Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.IsFile)
 					return File.ReadAllText(uri.LocalPath);
+				if (uri != null && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+					using (WebResponse response = WebRequest.Create(uri).GetResponse())
+					using (StreamReader reader = new StreamReader(response.GetResponseStream(), new Solveto.Net.ContentType(response.ContentType ?? "").Encoding ?? System.Text.Encoding.UTF8))
+						return reader.ReadToEnd();
 				if (Path.IsPathRooted(source) && File.Exists(source))
 					return File.ReadAllText(source);
 			}
@@ -281,6 +302,9 @@ namespace AxSHDocVw
 			{
 			}
 			catch (UnauthorizedAccessException)
+			{
+			}
+			catch (WebException)
 			{
 			}
 			return "<html><head></head><body></body></html>";

@@ -3,8 +3,9 @@
 // project uses, with the members it calls, and HTMLDocument, a document built by HtmlAgilityPack
 // that the code can query and change: body.innerHTML, all.tags(...), links, attributes,
 // parentElement, the checked state of inputs. A click() on an element raises the document's
-// onclick handler (the handler object's [DispId(0)] method) with window.event set. There is no
-// layout: offset and scroll values are 0.
+// onclick handler (the handler object's [DispId(0)] method) with window.event set, then follows
+// the link the element is in through its browser. There is no layout: offset and scroll values
+// are 0.
 using System;
 using System.Collections;
 using System.IO;
@@ -137,6 +138,8 @@ namespace mshtml
 		private System.Text.StringBuilder written;
 		private string url;
 		private IHTMLEventObj currentEvent;
+		/// <summary>The browser that shows this document; it follows clicked links.</summary>
+		internal AxSHDocVw.AxWebBrowser Browser;
 
 		public HTMLDocument() : this("about:blank", "<html><head></head><body></body></html>")
 		{
@@ -303,6 +306,19 @@ namespace mshtml
 		void Solveto.Html.IPersistStreamInit.GetSizeMax(long pcbSize) { }
 		void Solveto.Html.IPersistStreamInit.InitNew() { Parse("<html><head></head><body></body></html>"); }
 
+		/// <summary>
+		/// Follows a link as a click does: to its href made absolute against the page's address,
+		/// in the anchor's target or else the page's base target.
+		/// </summary>
+		internal void FollowLink(HtmlNode anchor)
+		{
+			HtmlNode b = doc.DocumentNode.SelectSingleNode("//base[@target]");
+			string target = anchor.GetAttributeValue("target", b == null ? null : b.GetAttributeValue("target", null));
+			Uri href;
+			if (Browser != null && Uri.TryCreate(new Uri(url), HtmlEntity.DeEntitize(anchor.GetAttributeValue("href", "")), out href))
+				Browser.FollowLink(href.AbsoluteUri, target);
+		}
+
 		/// <summary>The text a reader sees: the title and the body's text.</summary>
 		public string Text
 		{
@@ -407,13 +423,23 @@ namespace mshtml
 
 		/// <summary>
 		/// Clicks the element as a user would: a checkbox changes its state, then the document's
-		/// onclick handler runs with window.event.srcElement set to this element.
+		/// onclick handler runs with window.event.srcElement set to this element, and unless it
+		/// returned false, a link that is or holds the element is followed.
 		/// </summary>
 		public void click()
 		{
 			if (tagName == "INPUT" && string.Compare(Attribute("type"), "checkbox", true) == 0)
 				@checked = !@checked;
-			document.Fire(document.onclick, new EventObj("click", this, 0, false));
+			EventObj e = new EventObj("click", this, 0, false);
+			document.Fire(document.onclick, e);
+			if (false.Equals(e.returnValue))
+				return;
+			for (HtmlNode a = node; a != null; a = a.ParentNode)
+				if (a.Name == "a" && a.Attributes["href"] != null)
+				{
+					document.FollowLink(a);
+					return;
+				}
 		}
 
 		// IHTMLAnchorElement, IHTMLLinkElement, IHTMLBaseElement

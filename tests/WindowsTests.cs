@@ -232,6 +232,36 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void PreviewTitleLinkOpensTheArticle()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/article.html", "text/html; charset=utf-8", "<html><head><title>記事のページ</title></head><body><p>本文</p></body></html>");
+				Ctx.News.UserOptions.IsListView = true;
+				Channel source = AddSourceWithItems("preview");
+				NewsDataSet.NewsRow row = source.ChannelRow.GetNewsRows().Single();
+				row.link = server.Prefix + "article.html";
+				row.description = "説明";
+				List.Focus();
+				List.Items[0].Selected = true;
+				NewsContentView view = Form.ViewPanel.Preview;
+				IHTMLElement link = null;
+				HtmlControlTests.Pump(() =>
+				{
+					Idle();
+					if (!view.IsRenderedContent || view.HtmlDocument == null)
+						return false;
+					link = view.HtmlDocument.IHTMLDocument2.links.Cast<IHTMLElement>().FirstOrDefault(e => (string)e.getAttribute("href", 2) == row.link);
+					return link != null;
+				}, () => view.LocationUrl + " " + view.BodyInnerHtml);
+				NewsItem.MarkRead(row, false);
+				link.click();
+				HtmlControlTests.Pump(() => view.LocationUrl == row.link && view.LocationName == "記事のページ", () => view.LocationUrl + " " + view.LocationName);
+				Assert.False(NewsItem.IsUnread(row));
+			}
+		}
+
+		[Fact]
 		public void SpaceTypesInTheAddressBox()
 		{
 			TextBox address = (TextBox)Form.Controls.Find("AddressTextBox", true)[0];
