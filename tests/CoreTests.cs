@@ -59,6 +59,23 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void CutOffFileLeavesNewData()
+		{
+			News news = NewNews();
+			Channel source = news.RootChannel.AddChild("ソース", new Uri("http://127.0.0.1/cut.xml"), true);
+			AddItem(news, source, "切れる前の記事", "http://127.0.0.1/cut");
+			news.Save();
+			string xml = File.ReadAllText(news.CurrentFile);
+			File.WriteAllText(news.CurrentFile, xml.Substring(0, xml.IndexOf("切れる前の記事") + 20));
+
+			News loaded = NewNews();
+			loaded.CurrentFile = news.CurrentFile;
+			Assert.ThrowsAny<Exception>(() => loaded.Load());
+			Assert.Equal(new[] { "ログ", "標準リスト" }, loaded.RootChannel.ChildChannels.Select(c => c.Name).OrderBy(n => n));
+			Assert.Empty(loaded.News.Rows);
+		}
+
+		[Fact]
 		public void SetFlagsSetsAndResets()
 		{
 			News news = NewNews();

@@ -18,7 +18,7 @@ namespace RalneRo.Tests
 			+ "<item><title>One</title><link>http://127.0.0.1/1</link><pubDate>Tue, 10 Jun 2003 04:00:00 GMT</pubDate></item>"
 			+ "<item><title>Two</title><link>http://127.0.0.1/2</link></item></channel></rss>";
 
-		static void UpdateAndWait(News news, Channel channel)
+		internal static void UpdateAndWait(News news, Channel channel)
 		{
 			int done = news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title.StartsWith("更新を完了しました"));
 			channel.BeginUpdate(false);
@@ -108,9 +108,10 @@ namespace RalneRo.Tests
 				for (int round = 0; round < 20; round++)
 				{
 					News news = CoreTests.NewNews();
+					Channel folder = news.RootChannel.AddChild(ChannelType.Folder, "フィード");
 					foreach (string feed in new[] { "rss2.xml", "rss1.xml", "atom.xml" })
-						news.RootChannel.AddChild(new Uri(server.Prefix + feed), true);
-					UpdateAndWait(news, news.RootChannel);
+						folder.AddChild(new Uri(server.Prefix + feed), true);
+					UpdateAndWait(news, folder);
 					NewsDataSet.NewsRow[] items = news.News.Rows.Cast<NewsDataSet.NewsRow>().Where(r => r.ChannelId != news.ErrorChannel.Id).ToArray();
 					Assert.Equal(900, items.Length);
 					foreach (NewsDataSet.NewsRow row in items)

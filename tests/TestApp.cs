@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using ObvaDex;
 using Xunit;
 
@@ -25,6 +27,30 @@ namespace RalneRo.Tests
 				Application2.SetMainAssembly(typeof(Solveto.Startup.Startup).Assembly);
 				RalneRo.Core.ProductInfo.SetOemType(RalneRo.Core.OemType.None);
 			}
+		}
+
+		/// <summary>
+		/// Runs action on this thread while a timer closes the message boxes it shows; returns how
+		/// many there were.
+		/// </summary>
+		public static int CloseMessageBoxes(Action action)
+		{
+			int boxes = 0;
+			using (Timer timer = new Timer())
+			{
+				timer.Interval = 50;
+				timer.Tick += delegate
+				{
+					foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+					{
+						box.Close();
+						boxes++;
+					}
+				};
+				timer.Start();
+				action();
+			}
+			return boxes;
 		}
 	}
 }

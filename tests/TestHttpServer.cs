@@ -8,8 +8,8 @@ using System.Threading;
 namespace RalneRo.Tests
 {
 	/// <summary>
-	/// A small HTTP server on 127.0.0.1 that serves what the test puts in Pages and answers 304
-	/// to a request whose If-None-Match is the page's ETag.
+	/// A small HTTP server at Prefix (127.0.0.1) that serves what the test puts in Pages and
+	/// answers 304 to a request whose If-None-Match is the page's ETag.
 	/// </summary>
 	class TestHttpServer : IDisposable
 	{
@@ -25,7 +25,8 @@ namespace RalneRo.Tests
 			int port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
 			Prefix = "http://127.0.0.1:" + port + "/";
-			Listener.Prefixes.Add(Prefix);
+			// Any host name, so that it also answers as a proxy for a server that can't be reached.
+			Listener.Prefixes.Add("http://*:" + port + "/");
 			Listener.Start();
 			new Thread(Serve) { IsBackground = true }.Start();
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CommandType = RalneRo.Windows.CommandType;
 using System.Linq;
+using System.Net;
 using System.Windows.Forms;
 using mshtml;
 using RalneRo.Core;
@@ -28,6 +29,13 @@ namespace RalneRo.Tests
 				if (_ctx == null)
 				{
 					TestApp.Start();
+					// The program starts with a data file: new data and an OPML list with two channels.
+					News data = new News();
+					ChannelSynchronizer sync = new ChannelSynchronizer(data.RootChannel.AddChild("リスト", new Uri("http://127.0.0.1/list.opml"), true));
+					sync.Add("A", "a", new Uri("http://127.0.0.1/a.xml"), null, false);
+					sync.Add("B", "b", new Uri("http://127.0.0.1/b.xml"), null, false);
+					sync.EndSynchronize();
+					data.Save();
 					_ctx = new CommandContext();
 					_ctx.MainForm.Show();
 					HtmlControlTests.Pump(() => { Idle(); return _ctx.NewsContentView.IsRenderedContent; },
@@ -258,6 +266,50 @@ namespace RalneRo.Tests
 				link.click();
 				HtmlControlTests.Pump(() => view.LocationUrl == row.link && view.LocationName == "記事のページ", () => view.LocationUrl + " " + view.LocationName);
 				Assert.False(NewsItem.IsUnread(row));
+			}
+		}
+
+		[Fact]
+		public void SyncRemovingTheSelectedChannelFallsBackToTheRoot()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/list.opml", "text/xml", "<opml version='1.0'><body><outline text='A' xmlUrl='http://127.0.0.1/a.xml'/></body></opml>");
+				Channel list = Ctx.News.RootChannel.FindChild(ChannelType.Subscribe, "リスト");
+				list.Url = server.Prefix + "list.opml";
+				Ctx.SelectedChannel = list.FindChild(ChannelType.Uri, "B");
+				Idle();
+				NetTests.UpdateAndWait(Ctx.News, list);
+			}
+			Assert.Equal(1, TestApp.CloseMessageBoxes(Idle));
+			Assert.Same(Ctx.News.RootChannel, Ctx.SelectedChannel);
+		}
+
+		[Fact]
+		public void NewDataListsTheStandardListToSubscribeFrom()
+		{
+			Assert.Equal(ProductInfo.OpmlUrl, CoreTests.NewNews().RootChannel.FindChild(ChannelType.Subscribe, "標準リスト").Url);
+			Channel list = Ctx.News.RootChannel.FindChild(ChannelType.Subscribe, "標準リスト");
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			using (TestHttpServer server = new TestHttpServer())
+			try
+			{
+				// The list's server can't be reached here: a proxy on this machine answers for it.
+				WebRequest.DefaultWebProxy = new WebProxy(server.Prefix);
+				server.Put(new Uri(ProductInfo.OpmlUrl).AbsolutePath, "text/xml", "<opml version='1.0'><body><outline text='標準フィード' xmlUrl='" + server.Prefix + "feed.xml'/></body></opml>");
+				server.Put("/feed.xml", "text/xml", "<rss version='2.0'><channel><title>標準フィード</title><item><title>標準の記事</title><link>http://127.0.0.1/standard</link></item></channel></rss>");
+				// すべて更新
+				NetTests.UpdateAndWait(Ctx.News, Ctx.News.RootChannel);
+				Channel feed = list.ChildChannels.Single();
+				Assert.False(feed.IsSubscribed);
+				Ctx.SelectedChannel = feed;
+				Ctx.Execute(CommandType.Subscribe);
+				HtmlControlTests.Pump(() => feed.ChannelRow.GetNewsRows().Length == 1);
+				Assert.True(feed.IsSubscribed);
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = proxy;
 			}
 		}
 

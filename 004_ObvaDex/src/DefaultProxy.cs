@@ -49,6 +49,26 @@ namespace Solveto.Net
 		}
 
 		/// <summary>
+		/// OK with an address that WebProxy refuses says so and keeps the dialog open.
+		/// </summary>
+		protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+		{
+			if (DialogResult == DialogResult.OK && UseProxy.Checked && Address.Text.Trim().Length > 0)
+			{
+				try
+				{
+					new WebProxy(Address.Text.Trim(), (int)Port.Value);
+				}
+				catch (UriFormatException ex)
+				{
+					Application2.ShowError(this, "プロキシのアドレスが正しくありません。", ex);
+					e.Cancel = true;
+				}
+			}
+			base.OnClosing(e);
+		}
+
+		/// <summary>
 		/// Makes the saved proxy the default one; without one, the system's proxy stays.
 		/// </summary>
 		public static void Load()

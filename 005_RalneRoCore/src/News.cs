@@ -83,7 +83,8 @@ namespace RalneRo.Core
 
 		/// <summary>
 		/// Throws FileNotFoundException or DirectoryNotFoundException when there is no file; the
-		/// data is then empty.
+		/// data is then new, as it is when the file cannot be read. The rows read are not accepted,
+		/// so a deleted row ends detached, as a row added since does.
 		/// </summary>
 		public void Load(string path)
 		{
@@ -95,9 +96,13 @@ namespace RalneRo.Core
 				{
 					ReadXml(path, XmlReadMode.IgnoreSchema);
 				}
+				catch
+				{
+					Clear();
+					throw;
+				}
 				finally
 				{
-					AcceptChanges();
 					EnforceConstraints = true;
 					OnLoaded();
 				}
@@ -113,8 +118,12 @@ namespace RalneRo.Core
 			_RootChannel = null;
 			_ErrorChannel = null;
 			UserOptions.Attach(this);
-			// The root and the log folder exist from the start.
+			// The root and the log folder exist from the start; new data also lists the edition's
+			// standard list.
+			bool fNew = Channel.Rows.Count == 0;
 			_ = ErrorChannel;
+			if (fNew)
+				RootChannel.AddChild("標準リスト", new Uri(ProductInfo.OpmlUrl), true);
 			UserOptions.Load();
 		}
 
@@ -194,13 +203,17 @@ namespace RalneRo.Core
 
 		#region Items
 		/// <summary>
-		/// A new item of the channel, not yet added.
+		/// A new item of the channel, not yet added. The table's record storage is shared, so
+		/// the row is made under the writer lock.
 		/// </summary>
 		public NewsRow NewNewsRow(RalneRo.Core.Channel channel)
 		{
-			NewsRow row = News.NewNewsRow();
-			row.ChannelId = channel.Id;
-			return row;
+			using (DataLock.AcquireWriterLock())
+			{
+				NewsRow row = News.NewNewsRow();
+				row.ChannelId = channel.Id;
+				return row;
+			}
 		}
 
 		public void AddNewsRow(NewsRow row)

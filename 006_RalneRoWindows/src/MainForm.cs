@@ -517,8 +517,9 @@ namespace RalneRo.Windows
 			else
 			{
 				// Mono's Application.Exit closes the form without Closed, where the position
-				// would otherwise be saved.
+				// would otherwise be saved, and without disposing it, so the tray icon goes here.
 				FormStateSaver.Save();
+				NotifyIcon.Dispose();
 			}
 			base.OnClosing(e);
 		}
