@@ -84,6 +84,24 @@ namespace RalneRo.Tests
 			get { return (ListView)Form.ViewPanel.Controls.Find("ListView", true)[0]; }
 		}
 
+		/// <summary>
+		/// Waits for the view's rendered page and returns the element that find picks in it.
+		/// </summary>
+		static IHTMLElement RenderedElement(Func<IHTMLDocument2, IHTMLElement> find)
+		{
+			NewsContentView view = Form.ViewPanel.Preview;
+			IHTMLElement found = null;
+			HtmlControlTests.Pump(() =>
+			{
+				Idle();
+				if (!view.IsRenderedContent || view.HtmlDocument == null)
+					return false;
+				found = find(view.HtmlDocument.IHTMLDocument2);
+				return found != null;
+			}, () => view.LocationUrl + " " + Ctx.SelectedChannel.Name + " " + view.BodyInnerHtml);
+			return found;
+		}
+
 		[Fact]
 		public void StartShowsMainWindowWithMenusTreeAndLog()
 		{
@@ -221,17 +239,8 @@ namespace RalneRo.Tests
 			Ctx.Execute(CommandType.WebView);
 			Idle();
 			Assert.True(Form.ViewPanel.IsWebView);
-			NewsContentView view = Form.ViewPanel.Preview;
-			IHTMLElement box = null;
-			HtmlControlTests.Pump(() =>
-			{
-				Idle();
-				if (!view.IsRenderedContent || view.HtmlDocument == null)
-					return false;
-				box = ((IHTMLElementCollection)view.HtmlDocument.IHTMLDocument2.all.tags("input")).Cast<IHTMLElement>()
-					.FirstOrDefault(e => (string)e.getAttribute("NGCmd", 2) == "MarkRead");
-				return box != null;
-			}, () => view.LocationUrl + " " + Ctx.SelectedChannel.Name + " " + view.BodyInnerHtml);
+			IHTMLElement box = RenderedElement(doc => ((IHTMLElementCollection)doc.all.tags("input")).Cast<IHTMLElement>()
+				.FirstOrDefault(e => (string)e.getAttribute("NGCmd", 2) == "MarkRead"));
 			NewsDataSet.NewsRow row = source.ChannelRow.GetNewsRows().Single();
 			Assert.True(NewsItem.IsUnread(row));
 			box.click();
@@ -252,17 +261,9 @@ namespace RalneRo.Tests
 				row.description = "説明";
 				List.Focus();
 				List.Items[0].Selected = true;
-				NewsContentView view = Form.ViewPanel.Preview;
-				IHTMLElement link = null;
-				HtmlControlTests.Pump(() =>
-				{
-					Idle();
-					if (!view.IsRenderedContent || view.HtmlDocument == null)
-						return false;
-					link = view.HtmlDocument.IHTMLDocument2.links.Cast<IHTMLElement>().FirstOrDefault(e => (string)e.getAttribute("href", 2) == row.link);
-					return link != null;
-				}, () => view.LocationUrl + " " + view.BodyInnerHtml);
+				IHTMLElement link = RenderedElement(doc => doc.links.Cast<IHTMLElement>().FirstOrDefault(e => (string)e.getAttribute("href", 2) == row.link));
 				NewsItem.MarkRead(row, false);
+				NewsContentView view = Form.ViewPanel.Preview;
 				link.click();
 				HtmlControlTests.Pump(() => view.LocationUrl == row.link && view.LocationName == "記事のページ", () => view.LocationUrl + " " + view.LocationName);
 				Assert.False(NewsItem.IsUnread(row));
