@@ -314,8 +314,9 @@ namespace mshtml
 		{
 			HtmlNode b = doc.DocumentNode.SelectSingleNode("//base[@target]");
 			string target = anchor.GetAttributeValue("target", b == null ? null : b.GetAttributeValue("target", null));
-			Uri href;
-			if (Browser != null && Uri.TryCreate(new Uri(url), HtmlEntity.DeEntitize(anchor.GetAttributeValue("href", "")), out href))
+			Uri page, href;
+			if (Browser != null && Uri.TryCreate(url, UriKind.Absolute, out page)
+				&& Uri.TryCreate(page, HtmlEntity.DeEntitize(anchor.GetAttributeValue("href", "")), out href))
 				Browser.FollowLink(href.AbsoluteUri, target);
 		}
 
