@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using ObvaDex;
 using Xunit;
@@ -50,42 +48,6 @@ namespace RalneRo.Tests
 			Assert.True(at >= 0);
 			Assert.Contains("InvalidOperationException: boom", log.Substring(at));
 			Assert.Contains("Thread ", log.Substring(at));
-		}
-
-		[Fact]
-		public void ProxyDialogKeepsARefusedAddressUnsaved()
-		{
-			TestApp.Start();
-			RegistryKey key = Application2.UserAppDataRegistry;
-			key.SetValue("ProxyAddress", "proxy.invalid");
-			bool keptOpen = false;
-			using (Timer user = new Timer())
-			try
-			{
-				user.Interval = 50;
-				user.Tick += delegate
-				{
-					Form dialog = Application.OpenForms.OfType<Solveto.Net.DefaultProxy>().SingleOrDefault();
-					if (dialog == null || Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm"))
-						return;
-					if (dialog.Controls.OfType<TextBox>().Single().Text != "bad host")
-					{
-						dialog.Controls.OfType<TextBox>().Single().Text = "bad host";
-						((Button)dialog.Controls["bOK"]).PerformClick();
-						return;
-					}
-					keptOpen = true;
-					((Button)dialog.Controls["bCancel"]).PerformClick();
-				};
-				user.Start();
-				Assert.Equal(1, TestApp.CloseMessageBoxes(() => Solveto.Net.DefaultProxy.ShowCustomizeDialog(null)));
-				Assert.True(keptOpen);
-				Assert.Equal("proxy.invalid", key.GetValue("ProxyAddress"));
-			}
-			finally
-			{
-				key.DeleteValue("ProxyAddress", false);
-			}
 		}
 	}
 }

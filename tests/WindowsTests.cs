@@ -342,6 +342,43 @@ namespace RalneRo.Tests
 		}
 
 		[Fact]
+		public void ProxyDialogKeepsARefusedAddressUnsaved()
+		{
+			// A message loop run after File > 終了 ends at once, so this runs before ExitQuitsWhileClosingHides.
+			TestApp.Start();
+			Microsoft.Win32.RegistryKey key = ObvaDex.Application2.UserAppDataRegistry;
+			key.SetValue("ProxyAddress", "proxy.invalid");
+			bool clicked = false, keptOpen = false;
+			using (Timer user = new Timer())
+			try
+			{
+				user.Interval = 50;
+				user.Tick += delegate
+				{
+					Form dialog = Application.OpenForms.OfType<Solveto.Net.DefaultProxy>().SingleOrDefault();
+					if (dialog == null || !dialog.Controls["bOK"].CanSelect || Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm"))
+						return;
+					if (!clicked)
+					{
+						dialog.Controls.OfType<TextBox>().Single().Text = "bad host";
+						((Button)dialog.Controls["bOK"]).PerformClick();
+						clicked = true;
+						return;
+					}
+					keptOpen = true;
+					((Button)dialog.Controls["bCancel"]).PerformClick();
+				};
+				user.Start();
+				Assert.Equal(1, TestApp.CloseMessageBoxes(() => Solveto.Net.DefaultProxy.ShowCustomizeDialog(null)));
+				Assert.True(keptOpen);
+				Assert.Equal("proxy.invalid", key.GetValue("ProxyAddress"));
+			}
+			finally
+			{
+				key.DeleteValue("ProxyAddress", false);
+			}
+		}
+		[Fact]
 		public void ExitQuitsWhileClosingHides()
 		{
 			Form.Close();
