@@ -1,7 +1,7 @@
 // Stand-in for SgmlReader, the open-source SGML/HTML reader that HtmlReader derives from, which
 // no registry here serves. The HTML is parsed by HtmlAgilityPack and written out as well-formed
 // XML, which an inner XmlReader then reads; the XmlReader members delegate to it. Character
-// references in text are read as their characters, and the title as text.
+// references in text and attribute values are read once as their characters, and the title as text.
 using System;
 using System.IO;
 using System.Xml;
@@ -39,11 +39,15 @@ namespace Solveto.Sgml
 					html.OptionOutputUpperCase = ToUpper;
 					html.OptionDefaultStreamEncoding = System.Text.Encoding.UTF8;
 					html.Load(InputStream);
-					// Character references in text read as the characters they stand for; the XML
-					// output escapes again what needs it.
+					// Character references in text and attribute values read as the characters they
+					// stand for, once.
 					foreach (HtmlAgilityPack.HtmlNode node in html.DocumentNode.Descendants())
+					{
 						if (node.NodeType == HtmlAgilityPack.HtmlNodeType.Text && !HtmlAgilityPack.HtmlNode.IsCDataElement(node.ParentNode.Name))
-							((HtmlAgilityPack.HtmlTextNode)node).Text = HtmlAgilityPack.HtmlEntity.DeEntitize(((HtmlAgilityPack.HtmlTextNode)node).Text);
+							((HtmlAgilityPack.HtmlTextNode)node).Text = Decode(((HtmlAgilityPack.HtmlTextNode)node).Text);
+						foreach (HtmlAgilityPack.HtmlAttribute attribute in node.Attributes)
+							attribute.Value = Decode(attribute.Value);
+					}
 					StringWriter xml = new StringWriter();
 					html.Save(xml);
 					XmlReaderSettings settings = new XmlReaderSettings();
@@ -55,6 +59,17 @@ namespace Solveto.Sgml
 				}
 				return inner;
 			}
+		}
+
+		/// <summary>
+		/// Decodes the references in HTML text and escapes &amp;, &lt; and &gt; again: the XML
+		/// writer keeps these three as they stand, so the XML reads back the decoded text.
+		/// </summary>
+		private static string Decode(string html)
+		{
+			if (html == null)
+				return null;
+			return HtmlAgilityPack.HtmlEntity.DeEntitize(html).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 		}
 
 		public override void Close()

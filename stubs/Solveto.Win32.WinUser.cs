@@ -188,6 +188,13 @@ namespace Solveto.Win32
 			{
 				try
 				{
+					// Waits in short sleeps, not in a blocking accept, which the runtime can't
+					// always stop when the program ends.
+					if (!Listener.Pending())
+					{
+						Thread.Sleep(50);
+						continue;
+					}
 					using (TcpClient client = Listener.AcceptTcpClient())
 					{
 						BinaryReader reader = new BinaryReader(client.GetStream());

@@ -2,10 +2,10 @@
 // ActiveX control, which this machine lacks (no COM, no Internet Explorer; Mono's AxHost throws
 // on Linux, so this is a plain Control). It is not a browser: it keeps a history, loads file:,
 // http:, https: and about:blank pages (and what the client site's TranslateUrl maps a URL to)
-// into the HTMLDocument stand-in, follows clicked links, and raises the control's events in the
-// browser's order, one step per posted message: BeforeNavigate2, NavigateComplete2, TitleChange,
-// DocumentComplete, CommandStateChange (through the advised sink), StatusTextChange. It paints
-// the page's text.
+// into the HTMLDocument stand-in, follows clicked links (a new window's in a window of its own),
+// and raises the control's events in the browser's order, one step per posted message:
+// BeforeNavigate2, NavigateComplete2, TitleChange, DocumentComplete, CommandStateChange (through
+// the advised sink), StatusTextChange. It paints the page's text.
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -266,17 +266,36 @@ namespace AxSHDocVw
 		}
 
 		/// <summary>
-		/// A clicked link: "_blank" asks for a new window, any other target opens it here.
+		/// A clicked link: "_blank" asks for a new window and, unless that is cancelled, opens
+		/// the page in a new top-level window; any other target opens it here.
 		/// </summary>
 		internal void FollowLink(string url, string target)
 		{
 			if (target == "_blank")
 			{
+				DWebBrowserEvents2_NewWindow2Event newWindow = new DWebBrowserEvents2_NewWindow2Event();
 				if (NewWindow2 != null)
-					NewWindow2(this, new DWebBrowserEvents2_NewWindow2Event());
+					NewWindow2(this, newWindow);
+				if (!newWindow.cancel)
+					OpenWindow(url);
 				return;
 			}
 			Post(delegate { Navigate(url, -1, 0, target != null && target.Length > 0 ? target : null, null, null); });
+		}
+
+		/// <summary>
+		/// A window of the browser's own, showing url in another browser, titled with the page's
+		/// title.
+		/// </summary>
+		private static void OpenWindow(string url)
+		{
+			Form window = new Form();
+			AxWebBrowser browser = new AxWebBrowser();
+			browser.Dock = DockStyle.Fill;
+			browser.TitleChange += delegate(object sender, DWebBrowserEvents2_TitleChangeEvent e) { window.Text = e.text; };
+			window.Controls.Add(browser);
+			window.Show();
+			browser.Post(delegate { browser.Navigate(url, -1, 0, null, null, null); });
 		}
 
 		/// <summary>

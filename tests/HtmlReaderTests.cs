@@ -23,9 +23,11 @@ namespace RalneRo.Tests
 		[Fact]
 		public void TitleAndEntitiesReadAsTheirCharacters()
 		{
-			XmlDocument doc = HtmlReader.CreateXmlDocumentFromString("<html><head><title>Loose</title></head><body><p>caf&eacute;&nbsp;&#x3042;<br>x</body></html>");
-			Assert.Equal("Loose", doc.SelectSingleNode("//title").InnerText);
-			Assert.Equal("caf\u00e9\u00a0\u3042x", doc.SelectSingleNode("//p").InnerText);
+			XmlDocument doc = HtmlReader.CreateXmlDocumentFromString("<html><head><title>Use &amp;lt; for &lt;</title>"
+				+ "<link rel=alternate title=\"Atom &amp; caf&eacute; &#12354;\"></head><body><p>caf&eacute;&nbsp;&#x3042;<br>x &amp;amp;</body></html>");
+			Assert.Equal("Use &lt; for <", doc.SelectSingleNode("//title").InnerText);
+			Assert.Equal("Atom & caf\u00e9 \u3042", doc.SelectSingleNode("//link/@title").Value);
+			Assert.Equal("caf\u00e9\u00a0\u3042x &amp;", doc.SelectSingleNode("//p").InnerText);
 		}
 
 		[Fact]

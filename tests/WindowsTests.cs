@@ -255,18 +255,33 @@ namespace RalneRo.Tests
 			{
 				server.Put("/article.html", "text/html; charset=utf-8", "<html><head><title>記事のページ</title></head><body><p>本文</p></body></html>");
 				Ctx.News.UserOptions.IsListView = true;
-				Channel source = AddSourceWithItems("preview");
-				NewsDataSet.NewsRow row = source.ChannelRow.GetNewsRows().Single();
-				row.link = server.Prefix + "article.html";
-				row.description = "説明";
-				List.Focus();
-				List.Items[0].Selected = true;
-				IHTMLElement link = RenderedElement(doc => doc.links.Cast<IHTMLElement>().FirstOrDefault(e => (string)e.getAttribute("href", 2) == row.link));
-				NewsItem.MarkRead(row, false);
+				Channel source = AddSourceWithItems("preview", "new window");
 				NewsContentView view = Form.ViewPanel.Preview;
-				link.click();
-				HtmlControlTests.Pump(() => view.LocationUrl == row.link && view.LocationName == "記事のページ", () => view.LocationUrl + " " + view.LocationName);
-				Assert.False(NewsItem.IsUnread(row));
+				foreach (bool external in new bool[] { false, true })
+				{
+					// 常に新しいブラウザのウィンドウを開く
+					Ctx.News.UserOptions.IsExternalBrowser = external;
+					NewsDataSet.NewsRow row = source.ChannelRow.GetNewsRows().Single(r => r.title == (external ? "new window" : "preview"));
+					row.link = server.Prefix + "article.html?" + external;
+					row.description = "説明";
+					List.Focus();
+					foreach (ListViewItem item in List.Items)
+						item.Selected = item.Text == row.title;
+					IHTMLElement link = RenderedElement(doc => doc.links.Cast<IHTMLElement>().FirstOrDefault(e => (string)e.getAttribute("href", 2) == row.link));
+					NewsItem.MarkRead(row, false);
+					link.click();
+					if (external)
+					{
+						Form window = null;
+						HtmlControlTests.Pump(() => (window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "記事のページ")) != null);
+						Assert.Equal(row.link, ((AxSHDocVw.AxWebBrowser)window.Controls[0]).LocationURL);
+						window.Close();
+					}
+					else
+						HtmlControlTests.Pump(() => view.LocationUrl == row.link && view.LocationName == "記事のページ", () => view.LocationUrl + " " + view.LocationName);
+					Assert.False(NewsItem.IsUnread(row));
+				}
+				Ctx.News.UserOptions.IsExternalBrowser = false;
 			}
 		}
 
