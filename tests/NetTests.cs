@@ -18,10 +18,11 @@ namespace RalneRo.Tests
 			+ "<item><title>One</title><link>http://127.0.0.1/1</link><pubDate>Tue, 10 Jun 2003 04:00:00 GMT</pubDate></item>"
 			+ "<item><title>Two</title><link>http://127.0.0.1/2</link></item></channel></rss>";
 
-		internal static void UpdateAndWait(News news, Channel channel)
+		internal static void UpdateAndWait(News news, Channel channel, Action whileUpdating = null)
 		{
 			int done = news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title.StartsWith("更新を完了しました"));
 			channel.BeginUpdate(false);
+			whileUpdating?.Invoke();
 			for (int i = 0; i < 300; i++)
 			{
 				Thread.Sleep(50);
@@ -77,6 +78,37 @@ namespace RalneRo.Tests
 					+ "<outline text='Feed' xmlUrl='" + server.Prefix + "feed.xml'/></body></opml>");
 				UpdateAndWait(news, list);
 				Assert.Equal(new[] { "Feed" }, list.ChildChannels.Select(c => c.Name));
+			}
+		}
+
+		[Fact]
+		public void ChannelDroppedByItsListDuringItsOwnUpdateIsNotWrittenAgain()
+		{
+			using (TestHttpServer server = new TestHttpServer())
+			{
+				server.Put("/feed.xml", "text/xml", Rss);
+				News news = CoreTests.NewNews();
+				Channel list = news.RootChannel.AddChild("List", new Uri(server.Prefix + "list.opml"), true);
+				ChannelSynchronizer sync = new ChannelSynchronizer(list);
+				Channel feed = sync.Add("Feed", "feed", new Uri(server.Prefix + "feed.xml"), null, true);
+				sync.Add("Kept", "kept", new Uri(server.Prefix + "kept.xml"), null, false);
+				sync.EndSynchronize();
+				UpdateAndWait(news, feed);
+				int errors = news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.subject == "エラー");
+				// The next update's answer (304) waits at the server while the list drops the feed.
+				server.HeldPath = "/feed.xml";
+				UpdateAndWait(news, feed, () =>
+				{
+					while (feed.ChannelRow.UpdateState != (int)Channel.State.Updating)
+						Thread.Sleep(10);
+					sync = new ChannelSynchronizer(list);
+					sync.Add("Kept", "kept", new Uri(server.Prefix + "kept.xml"), null, false);
+					sync.EndSynchronize();
+					server.Release.Set();
+				});
+				Assert.Equal(new[] { "Kept" }, list.ChildChannels.Select(c => c.Name));
+				Assert.Throws<System.Data.RowNotInTableException>(() => feed.ChannelRow.ChannelType);
+				Assert.Equal(errors, news.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.subject == "エラー"));
 			}
 		}
 

@@ -16,6 +16,9 @@ namespace RalneRo.Tests
 		public readonly Dictionary<string, KeyValuePair<string, byte[]>> Pages = new Dictionary<string, KeyValuePair<string, byte[]>>();
 		public readonly List<System.Collections.Specialized.NameValueCollection> Requests = new List<System.Collections.Specialized.NameValueCollection>();
 		public readonly string Prefix;
+		/// <summary>A request for HeldPath waits until Release is set.</summary>
+		public string HeldPath;
+		public readonly ManualResetEvent Release = new ManualResetEvent(false);
 		private readonly HttpListener Listener = new HttpListener();
 
 		public TestHttpServer()
@@ -54,10 +57,12 @@ namespace RalneRo.Tests
 		}
 
 		/// <summary>
-		/// Requests are answered at once, each on a thread of its own.
+		/// Requests are answered each on a thread of its own, at once but for HeldPath's.
 		/// </summary>
 		private void Answer(HttpListenerContext ctx)
 		{
+			if (ctx.Request.Url.AbsolutePath == HeldPath)
+				Release.WaitOne();
 			HttpListenerResponse response = ctx.Response;
 			KeyValuePair<string, byte[]> page;
 			bool found;

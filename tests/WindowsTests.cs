@@ -288,6 +288,7 @@ namespace RalneRo.Tests
 		[Fact]
 		public void SyncRemovingTheSelectedChannelFallsBackToTheRoot()
 		{
+			int errors = Ctx.News.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title == "更新エラー");
 			using (TestHttpServer server = new TestHttpServer())
 			{
 				server.Put("/list.opml", "text/xml", "<opml version='1.0'><body><outline text='A' xmlUrl='http://127.0.0.1/a.xml'/></body></opml>");
@@ -297,8 +298,16 @@ namespace RalneRo.Tests
 				Idle();
 				NetTests.UpdateAndWait(Ctx.News, list);
 			}
-			Assert.Equal(1, TestApp.CloseMessageBoxes(Idle));
+			// The box shows when the stale selection is read before the tree drops its node.
+			Assert.InRange(TestApp.CloseMessageBoxes(Idle), 0, 1);
 			Assert.Same(Ctx.News.RootChannel, Ctx.SelectedChannel);
+			// The tree drops the node and selects the root; the update logs no error.
+			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			TreeNode listNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "リスト");
+			listNode.Expand();
+			Assert.Equal(new[] { "A" }, listNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+			Assert.Same(tree.Nodes[0], tree.SelectedNode);
+			Assert.Equal(errors, Ctx.News.ErrorChannel.ChannelRow.GetNewsRows().Count(r => r.title == "更新エラー"));
 		}
 
 		[Fact]

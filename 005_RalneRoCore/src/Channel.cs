@@ -1299,7 +1299,7 @@ namespace RalneRo.Core
 		//============================================================================================
 		public static void Delete(NewsDataSet.ChannelRow row)
 		{
-			if (row.RowState == DataRowState.Deleted) {
+			if ((row.RowState & (DataRowState.Deleted | DataRowState.Detached)) != 0) {
 				return;
 			}
 
@@ -1674,6 +1674,10 @@ namespace RalneRo.Core
 			string eTag = rs.Headers["ETag"];
 
 			using (News.DataLock.AcquireWriterLock()) {
+				// A channel that a list update removed meanwhile is not written again.
+				if (row.RowState == DataRowState.Detached) {
+					return;
+				}
 				row.ETag = (eTag != null && eTag != "") ? eTag : null;
 				row.LastModified = rs.LastModified;
 			}

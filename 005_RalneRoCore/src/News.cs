@@ -508,7 +508,7 @@ namespace RalneRo.Core
 			bool changed = false;
 			foreach (DataRow row in rows)
 			{
-				if (row == null || row.RowState == DataRowState.Deleted)
+				if (row == null || (row.RowState & (DataRowState.Deleted | DataRowState.Detached)) != 0)
 					continue;
 				changed |= SetFlags(row, column, set, reset);
 			}

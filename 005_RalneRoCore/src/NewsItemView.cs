@@ -69,9 +69,10 @@ namespace RalneRo.Core {
 					return false;
 
 				// (none) 以外の項目があるか調べる
-				foreach (NewsItemRow r in News.News.Rows)
-					if (r.ChannelId != errChannelId)
-						return false;
+				using (News.DataLock.AcquireReaderLock())
+					foreach (NewsItemRow r in News.News.Rows)
+						if (r.ChannelId != errChannelId)
+							return false;
 				return true;
 			}
 		}
@@ -174,6 +175,10 @@ namespace RalneRo.Core {
 		public void OnChannelChanged(Channel channel) {
 			// チャンネルに対応しない NewsItemView は処理しない
 			if (channel.IsUri && Array.IndexOf(ChannelIds, channel.Id) < 0)
+				return;
+
+			// A current channel whose row is gone is dropped, not filtered on.
+			if (CurrentChannel != null && CurrentChannel.ChannelRow.RowState == DataRowState.Detached && ApplyFilter(null))
 				return;
 
 			// ApplyFilter(channel) でイベントが発火しなかったら、ここで発火させる

@@ -318,6 +318,9 @@ namespace RalneRo.Core {
 					// チャンネル取得
 					c.UpdateCore();
 				}
+				catch (Exception) when (c.ChannelRow.RowState == DataRowState.Detached) {
+					// A channel that a list update removed meanwhile is left alone.
+				}
 				catch (XmlException ex) {
 					News.AddError(c, "提供元の情報が正しくありません",ex);
 				}
@@ -327,10 +330,11 @@ namespace RalneRo.Core {
 
 				finally {
 					// The state is reset even when the update fails, so the channel can be queued
-					// again later.
+					// again later; a removed channel's row is not written again.
 					if (c != null)
 						using (News.DataLock.AcquireWriterLock())
-							c.ChannelRow.UpdateState = (int)Channel.State.None;
+							if (c.ChannelRow.RowState != DataRowState.Detached)
+								c.ChannelRow.UpdateState = (int)Channel.State.None;
 				}
 				IncrementProgress();
 			}

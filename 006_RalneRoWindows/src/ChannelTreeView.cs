@@ -237,8 +237,11 @@ namespace RalneRo.Windows
                     }
                 }
 
-                // update the selection
-                if(selectionRow!=null) {
+                // update the selection; a selected channel that has gone leaves it on the root
+                if(selectionRow!=null && selectionRow.RowState==DataRowState.Detached) {
+                    SelectedNode = RootNode;
+                }
+                else if(selectionRow!=null) {
                     SelectedChannelRow = selectionRow;
                 }
             }

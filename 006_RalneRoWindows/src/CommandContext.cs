@@ -450,10 +450,11 @@ namespace RalneRo.Windows
 			{
 				// Two Channel objects with the same Id count as the same channel. This avoids
 				// refiltering, and keeps the item selection, when an equal channel is set again.
+				// A selected channel whose row has gone is replaced without comparing it.
 				if (SelectedChannel == value)
 					return;
 
-				if (SelectedChannel != null && value != null)
+				if (SelectedChannel != null && value != null && SelectedChannel.ChannelRow.RowState != DataRowState.Detached)
 					if (SelectedChannel.Id == value.Id)
 						return;
 
