@@ -318,7 +318,7 @@ namespace RalneRo.Core {
 					// チャンネル取得
 					c.UpdateCore();
 				}
-				catch (Exception) when (c.ChannelRow.RowState == DataRowState.Detached) {
+				catch (Exception) when (c != null && c.ChannelRow.RowState == DataRowState.Detached) {
 					// A channel that a list update removed meanwhile is left alone.
 				}
 				catch (XmlException ex) {
