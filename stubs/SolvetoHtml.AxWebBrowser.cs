@@ -295,7 +295,7 @@ namespace AxSHDocVw
 			browser.TitleChange += delegate(object sender, DWebBrowserEvents2_TitleChangeEvent e) { window.Text = e.text; };
 			window.Controls.Add(browser);
 			window.Show();
-			browser.Post(delegate { browser.Navigate(url, -1, 0, null, null, null); });
+			browser.FollowLink(url, null);
 		}
 
 		/// <summary>

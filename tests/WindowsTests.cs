@@ -79,6 +79,11 @@ namespace RalneRo.Tests
 			throw new KeyNotFoundException(text);
 		}
 
+		static TreeView Tree
+		{
+			get { return Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single(); }
+		}
+
 		static ListView List
 		{
 			get { return (ListView)Form.ViewPanel.Controls.Find("ListView", true)[0]; }
@@ -109,7 +114,7 @@ namespace RalneRo.Tests
 			Assert.Equal(new[] { "ファイル(&F)", "編集(&E)", "表示(&V)", "ツール(&T)", "ヘルプ(&H)" }, Form.Menu.MenuItems.Cast<MenuItem>().Select(m => m.Text));
 			Assert.Equal("オフライン作業(&W)", Menu("オフライン作業(&W)").Text);
 			Assert.StartsWith("rssnews://Channel/", Form.ViewPanel.Preview.LocationUrl);
-			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			TreeView tree = Tree;
 			Assert.Contains("ログ", tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
 		}
 
@@ -130,7 +135,7 @@ namespace RalneRo.Tests
 			Idle();
 			Channel folder = Ctx.SelectedChannel;
 			Assert.Equal("新しいフォルダ", folder.Name);
-			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			TreeView tree = Tree;
 			TreeNode node = tree.SelectedNode;
 			Assert.True(node.IsEditing);
 			TextBox edit = tree.Controls.OfType<TextBox>().Single(t => t.Visible);
@@ -302,7 +307,7 @@ namespace RalneRo.Tests
 			Assert.InRange(TestApp.CloseMessageBoxes(Idle), 0, 1);
 			Assert.Same(Ctx.News.RootChannel, Ctx.SelectedChannel);
 			// The tree drops the node and selects the root; the update logs no error.
-			TreeView tree = Form.Controls.Find("ChannelPanel", true)[0].Controls.OfType<TreeView>().Single();
+			TreeView tree = Tree;
 			TreeNode listNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "リスト");
 			listNode.Expand();
 			Assert.Equal(new[] { "A" }, listNode.Nodes.Cast<TreeNode>().Select(n => n.Text));

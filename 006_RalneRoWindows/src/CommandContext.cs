@@ -1034,8 +1034,6 @@ namespace RalneRo.Windows
 		public void OnRowNotInRowError(RowNotInTableException err)
 		{
 			Form mf = MainForm;
-			// The stale channel's row can't be read, so it is dropped without comparing it.
-			_SelectedChannel = null;
 			SelectedChannel = News.RootChannel;
 			Application2.ShowError(
 				mf,
