@@ -126,6 +126,14 @@ namespace RalneRo.Tests
 			Assert.False(NewsItem.IsAllLater(new[] { r1, r2 }));
 			Assert.False(NewsItem.IsAllLater(new NewsDataSet.NewsRow[0]));
 
+			// Reading on in a view of read items that are not for later.
+			NewsItemView read = new NewsItemView(news);
+			read.ItemViewState = NewsItemView.ItemViewStateValues.ReadAndNotLater;
+			read.Sort = "title";
+			read.ApplyFilter(b);
+			Assert.Equal(new[] { r2 }, read.Cast<DataRowView>().Select(v => v.Row));
+			Assert.Null(read.GetNextNewsItem(r2));
+
 			r3.link = "http://127.0.0.1/moved";
 			ArrayList found = new ArrayList();
 			news.FindNewsRowsByUrl(found, "http://127.0.0.1/other");
@@ -150,6 +158,26 @@ namespace RalneRo.Tests
 			sync.Add("A", "id-a", new Uri("http://127.0.0.1/a"), null, true);
 			sync.EndSynchronize();
 			Assert.Equal(new[] { "http://127.0.0.1/a" }, list.ChildChannels.Select(c => c.Url));
+		}
+
+		[Fact]
+		public void FeedHtmlIsShownWithoutItsScripts()
+		{
+			News news = NewNews();
+			Channel source = news.RootChannel.AddChild(new Uri("http://127.0.0.1/feed/"), true);
+			source.ChannelRow.description = "<i>channel</i><script>alert(1)</script>";
+			NewsDataSet.NewsRow row = AddItem(news, source, "t", null);
+			row.description = "<p onclick='run()'>x <b>y</b></p><img src=a.png onerror=run()><a href=\"javascript:run()\">z</a><SCRIPT src=s.js>";
+			StringWriter html = new StringWriter();
+			NewsItem.WriteHtml(html, row);
+			source.WriteHtml(html, true, false);
+			Assert.Contains("<p>x <b>y</b></p><img src=a.png><a href=\"run()\">z</a></div>", html.ToString());
+			Assert.Contains("<i>channel</i></td>", html.ToString());
+			Assert.DoesNotContain("script", html.ToString(), StringComparison.OrdinalIgnoreCase);
+
+			// The same source entered again is found, with or without its trailing slash.
+			Assert.Equal(new[] { source }, news.RootChannel.FindByNameOrUrl(null, "http://127.0.0.1/feed/", false));
+			Assert.Equal(new[] { source }, news.RootChannel.FindByNameOrUrl(null, "http://127.0.0.1/feed", false));
 		}
 
 		[Fact]

@@ -65,6 +65,20 @@ namespace RalneRo.Tests
 				Assert.True(((IHTMLInputElement)input).@checked);
 				Assert.Equal("7", input.parentElement.getAttribute("NGId", 2));
 				Assert.Single(html.HtmlDocument.IHTMLDocument2.links);
+
+				// Text written a character or an array at a time reaches the document.
+				using (TextWriter writer = html.HtmlDocument.CreateTextWriter())
+				{
+					writer.Write("<html><body><p>a");
+					writer.Write('b');
+					writer.Write(new[] { 'c', 'd' });
+					writer.Write("</p></body></html>");
+				}
+				Assert.Contains("abcd", html.HtmlDocument.IHTMLDocument2.body.innerText);
+
+				// A cookie name set again for another path keeps its first value.
+				html.HtmlDocument.Cookie = "a=1; b=2; a=3";
+				Assert.Equal("1", html.HtmlDocument.Cookies["a"]);
 			}
 			Assert.Empty(InternetExplorer.GetInternetExplorers());
 		}

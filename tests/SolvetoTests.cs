@@ -147,6 +147,15 @@ namespace RalneRo.Tests
 				Assert.Equal(PixelFormat.Format8bppIndexed, editor.Image.PixelFormat);
 				Assert.True(red.R > 200 && red.G < 60 && red.B < 60, red.ToString());
 			}
+			using (ImageEditor editor = new ImageEditor())
+			{
+				Bitmap bmp = new Bitmap(2, 2, PixelFormat.Format24bppRgb);
+				bmp.SetPixel(0, 0, Color.Red);
+				editor.Image = bmp;
+				editor.PixelFormat = PixelFormat.Format8bppIndexed;
+				Assert.Equal(PixelFormat.Format8bppIndexed, editor.Image.PixelFormat);
+				Assert.Equal(Color.Red.ToArgb(), ((Bitmap)editor.Image).GetPixel(0, 0).ToArgb());
+			}
 		}
 
 		[Fact]
@@ -211,6 +220,8 @@ namespace RalneRo.Tests
 				node.Expand();
 				Assert.Equal(1, node.Fills);
 				Assert.Equal("child", node.Nodes[0].Text);
+				Assert.Same(node.Nodes[0], tree.FindNode("root/child"));
+				Assert.Null(tree.FindNode("root/missing"));
 			}
 		}
 
@@ -269,6 +280,8 @@ namespace RalneRo.Tests
 			Assert.False(IOUtilities.IsParentOf("/a", "/ab"));
 			Assert.Equal("a_b_c_", IOUtilities.ReplaceInvalidPathChars("a/b?c*"));
 			Assert.Equal(new DateTime(2004, 5, 31, 14, 22, 10), Exif.GetDateTimeValue("2004:05:31 14:22:10"));
+			Assert.Equal(RotateFlipType.Rotate90FlipX, Exif.GetRotateFlipType(5));
+			Assert.Equal(RotateFlipType.Rotate270FlipX, Exif.GetRotateFlipType(7));
 
 			System.IO.StringWriter trace = new System.IO.StringWriter();
 			System.Diagnostics.TextWriterTraceListener listener = new System.Diagnostics.TextWriterTraceListener(trace);

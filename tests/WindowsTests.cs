@@ -250,6 +250,14 @@ namespace RalneRo.Tests
 			Assert.True(NewsItem.IsUnread(row));
 			box.click();
 			Assert.False(NewsItem.IsUnread(row));
+
+			// The web view chosen while the window is hidden is the one it shows again.
+			Ctx.News.UserOptions.IsListView = true;
+			Form.Hide();
+			Ctx.News.UserOptions.IsListView = false;
+			Form.Show();
+			Assert.True(Form.ViewPanel.IsWebView);
+			Assert.False(List.Visible);
 			Ctx.News.UserOptions.IsListView = true;
 		}
 

@@ -61,7 +61,7 @@ namespace Solveto.Html
                 GC.SuppressFinalize(this);
             }
         }
-        public void Finalize()
+        ~ConnectionPointCookie()
         {
             Disconnect();
         }

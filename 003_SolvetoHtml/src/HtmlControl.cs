@@ -49,8 +49,9 @@ namespace Solveto.Html
                 {
                     components.Dispose();
                 }
-                // The document wrapper is released with the control.
+                // The document wrapper and the event sink are released with the control.
                 DisposeDocument();
+                DetachSink();
             }
 
             base.Dispose(disposing);

@@ -237,17 +237,22 @@ namespace Solveto.Html {
                 i=s.IndexOf('=');
                 // Parts with no '=' or a leading '=' (empty name) are skipped.
                 if (i>0) {
-                    // Add throws ArgumentException on a duplicate name, so a cookie string that
-                    // repeats a name makes Cookies throw.
-                    dic.Add(s.Substring(0,i).Trim(),s.Substring(i+1).Trim());
+                    // A name repeated for another path keeps its first value, the one of the
+                    // most specific path.
+                    string name=s.Substring(0,i).Trim();
+                    if (!dic.Contains(name))
+                        dic.Add(name,s.Substring(i+1).Trim());
                 }
             }
         }
 
         // sets target of all links
         public void ChangeLinkTarget(string target) {
-            foreach (IHTMLAnchorElement a in IHTMLDocument2.links) {
-                a.target=target;
+            // The links also hold an image map's area elements, which are no anchors.
+            foreach (object o in IHTMLDocument2.links) {
+                IHTMLAnchorElement a=o as IHTMLAnchorElement;
+                if (a!=null)
+                    a.target=target;
             }
         }
 

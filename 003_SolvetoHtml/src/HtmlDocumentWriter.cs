@@ -44,6 +44,17 @@ namespace Solveto.Html {
             }
 		}
 
+		/// <summary>
+		/// Single characters, character arrays and bare line ends go through Write(string) too.
+		/// </summary>
+		public override void Write(char value) {
+		    Write(value.ToString());
+		}
+
+		public override void Write(char[] buffer, int index, int count) {
+		    Write(new string(buffer, index, count));
+		}
+
 		public override void WriteLine(string value) {
 		    IHTMLDocument2.writeln(value);
    	        if (!HandlersAttached) {

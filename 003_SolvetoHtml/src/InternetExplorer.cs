@@ -42,9 +42,16 @@ namespace Solveto.Html {
             ArrayList al=new ArrayList();
             InternetExplorer[] iea=GetInternetExplorers();
             foreach (InternetExplorer ie in iea) {
-                // Each window's reference is released right after its location is read.
-                al.Add(ie.LocationUri);
-                ie.Dispose();
+                // Each window's reference is released right after its location is read; a window
+                // with no location, such as a blank one, is left out.
+                try {
+                    al.Add(ie.LocationUri);
+                }
+                catch (UriFormatException) {
+                }
+                finally {
+                    ie.Dispose();
+                }
             }
             return((Uri[])al.ToArray(typeof(Uri)));
         }

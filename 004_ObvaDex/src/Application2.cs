@@ -81,7 +81,8 @@ namespace ObvaDex
             get
             {
                 EnsureLoad();
-                return _product.Product;
+                // Without a product attribute the assembly's name stands for the product.
+                return (_product != null) ? _product.Product : _assembly.GetName().Name;
             }
         }
         public static Version ProductVersion

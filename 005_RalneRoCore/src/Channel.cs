@@ -1455,12 +1455,12 @@ namespace RalneRo.Core
 
 				// URL の一致による検査
 				if (url != null && url.Length > 0) {
-					if (!add && HasUri && IsMatch(url, Url, fPartial)) {
+					if (!add && HasUri && IsMatch(url, Url.TrimEnd('/'), fPartial)) {
 						add = true;
 					}
 
 					NewsDataSet.ChannelRow r = ChannelRow;
-					if (!add && !r.IslinkNull() && IsMatch(url, r.link, fPartial)) {
+					if (!add && !r.IslinkNull() && IsMatch(url, r.link.TrimEnd('/'), fPartial)) {
 						add = true;
 					}
 				}
@@ -1605,7 +1605,8 @@ namespace RalneRo.Core
 					XmlNode link = loader.RssAutoDiscovery();
 					if (link != null) {
 						ImportChannelList(link);
-						IsAutoDiscovery = true;
+						using (News.DataLock.AcquireWriterLock())
+							IsAutoDiscovery = true;
 						return;
 					}
 
@@ -1614,7 +1615,8 @@ namespace RalneRo.Core
 					HttpWebResponse rs = loader.GetResponse() as HttpWebResponse;
 
 					Read(doc.DocumentElement);
-					IsAutoDiscovery = false;
+					using (News.DataLock.AcquireWriterLock())
+						IsAutoDiscovery = false;
 					if (rs != null) {
 						UpdateLastModified(rs);
 						Uri redirectedUri = rs.ResponseUri;
@@ -1625,7 +1627,8 @@ namespace RalneRo.Core
 							            + HttpUtility.HtmlEncode(uri.AbsoluteUri)
 							            + "</a><br>新しい URL : <a href='" + HttpUtility.HtmlAttributeEncode(redirectedUri.AbsoluteUri) + "'>"
 							            + HttpUtility.HtmlEncode(redirectedUri.AbsoluteUri) + "</a></p>");
-							Url = redirectedUri.AbsoluteUri;
+							using (News.DataLock.AcquireWriterLock())
+								Url = redirectedUri.AbsoluteUri;
 						}
 					}
 				} catch (System.Net.WebException ex) {
@@ -2041,7 +2044,7 @@ namespace RalneRo.Core
 						type = ChannelType.Filter;
 						goto case "";
 					case "":
-						string title = textAttr.Value;
+						string title = (textAttr != null) ? textAttr.Value : null;
 						Channel child = sync.Add(type, title, id);
 						child.ImportChannelList(outline, nsmgr);
 						break;
@@ -2067,8 +2070,11 @@ namespace RalneRo.Core
 		{
 			XmlTextWriter writer = new XmlTextWriter(filename, Encoding.UTF8);
 			writer.Formatting = Formatting.Indented;
-			Export(writer, fOriginal);
-			writer.Close();
+			try {
+				Export(writer, fOriginal);
+			} finally {
+				writer.Close();
+			}
 		}
 
 		//============================================================================================
@@ -2449,7 +2455,7 @@ namespace RalneRo.Core
 			}
 			if (!row.IsdescriptionNull()) {
 				writer.Write("<br>");
-				writer.Write(row.description);
+				writer.Write(NewsItem.RemoveScript(row.description));
 			}
 			writer.Write("</td></tr></table>");
 		}

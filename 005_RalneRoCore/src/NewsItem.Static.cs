@@ -3,6 +3,7 @@ using System.Collections;
 using System.Data;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mail;
 using RalneRo.Core;
@@ -470,9 +471,23 @@ namespace RalneRo.Core {
 
             if (!row.IsdescriptionNull()) {
                 writer.Write("<div class=D>");
-                writer.Write(row.description);
+                writer.Write(RemoveScript(row.description));
                 writer.Write("</div>");
             }
+        }
+
+        static readonly Regex ScriptElement = new Regex(@"<script\b.*?(</script\s*>|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        static readonly Regex EventHandlerAttribute = new Regex(@"(?<=<[a-z][^<>]*)[\s/]on\w+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*)", RegexOptions.IgnoreCase);
+        static readonly Regex ScriptUrl = new Regex(@"(?<=<[a-z][^<>]*)\b(java|vb)script\s*:", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// A feed's HTML as it is shown, less its script elements, event handler attributes and
+        /// script URLs.
+        /// </summary>
+        internal static string RemoveScript(string html) {
+            html = ScriptElement.Replace(html, "");
+            html = EventHandlerAttribute.Replace(html, "");
+            return ScriptUrl.Replace(html, "");
         }
 
         static void AddCheckBox(TextWriter writer, string idattr, string name, bool fCheck) {
@@ -532,7 +547,7 @@ namespace RalneRo.Core {
                     sb.Append(HttpUtility.HtmlEncode(row.link));
                     sb.Append("</a><br>");
                 }
-                sb.Append(row.description);
+                sb.Append(RemoveScript(row.description));
                 sb.Append("</body></html>");
             }
             if (sb.Length > 0) {

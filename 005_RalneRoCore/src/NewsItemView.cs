@@ -404,6 +404,8 @@ namespace RalneRo.Core {
 			switch (ItemViewState) {
 				case ItemViewStateValues.All:
 				case ItemViewStateValues.Later:
+				case ItemViewStateValues.ReadAndNotLater:
+				case ItemViewStateValues.None:
 					break;
 				case ItemViewStateValues.UnreadOrLater:
 				case ItemViewStateValues.Unread:

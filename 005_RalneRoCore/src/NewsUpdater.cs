@@ -40,6 +40,7 @@ namespace RalneRo.Core {
 		}
 
 		public void Dispose() {
+			AppMessage.BeforeSendError -= new EventHandler(OnBeforeSendError);
 			if (UITimer != null) {
 				UITimer.Dispose();
 				UITimer = null;
@@ -384,11 +385,12 @@ namespace RalneRo.Core {
 			while (true) {
 				string url = null;
 				try {
-					NewsDataSet.NewsRow r;
+					// Claimed before the writer lock is taken here, so the monitor always comes
+					// first, as in Dequeue.
+					NewsDataSet.NewsRow r = GetNextOfflineCacheItem();
+					if (r == null)
+						break;
 					using (News.DataLock.AcquireWriterLock()) {
-						r = GetNextOfflineCacheItem();
-						if (r == null)
-							break;
 						// Rows without a link are already claimed, so skipping them still moves
 						// the queue forward.
 						if (r.IslinkNull())

@@ -87,7 +87,7 @@ namespace RalneRo.Core
 		/// OPMLファイルの Url の接頭。
 		/// </summary>
 		public const string UrlChannelPrefix = UrlSchema + "://" + "Channel/";
-		public const string UrlItemPrefix = UrlSchema + ":://" + "Item/";
+		public const string UrlItemPrefix = UrlSchema + "://" + "Item/";
 		public static string OpmlUrl
 		{
 			get { return OpmlOemBaseUrl + OpmlName; }

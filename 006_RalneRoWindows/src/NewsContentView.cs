@@ -737,9 +737,10 @@ namespace RalneRo.Windows
 			if (null != mf)
 			{
 				bool r = mf.HandleGlobalKey(e.KeyChar);
-				// Keys in the rendered page are passed to the main form and the browser's own
-				// handling is cancelled.
-				e.IHTMLEventObj.returnValue = false;
+				// Keys in the rendered page are passed to the main form; the browser's own
+				// handling is cancelled only for a key the main form took.
+				if (r)
+					e.IHTMLEventObj.returnValue = false;
 			}
 		}
 

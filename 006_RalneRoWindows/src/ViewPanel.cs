@@ -78,7 +78,7 @@ namespace RalneRo.Windows
 				if (News != null)
 					News.UserOptions.FlagsChanged -= new EventHandler(OnViewModeChanged);
 				_CommandContext = value;
-				if (ListView.Visible)
+				if (!IsWebView)
 					ListView.CommandContext = CommandContext;
 				Preview.CommandContext = CommandContext;
 				if (News != null)
@@ -96,14 +96,17 @@ namespace RalneRo.Windows
 			get {return (CommandContext == null) ? null : CommandContext.News;}
 		}
 		
+		// Kept apart from ListView.Visible, which reads false while the panel is not shown.
+		private bool _IsWebView;
 		public bool IsWebView
 		{
-			get {return !ListView.Visible;}
+			get {return _IsWebView;}
 			set
 			{
 				// Returning early when unchanged stops the list view's context being reset on
 				// repeated option events.
 				if (IsWebView == value) return;
+				_IsWebView = value;
 				ListView.Visible = Splitter.Visible = !value;
 				// The hidden list holds no context while the web view is shown; it gets the
 				// current one back when shown again.

@@ -66,6 +66,9 @@ namespace Solveto.Data
 			{
 				if(_updateMode == value)
 					return;
+				// The old mode's handlers go first when one automatic mode follows the other.
+				if(_updateMode != DataIndexUpdateMode.Manual && value != DataIndexUpdateMode.Manual)
+					UpdateMode = DataIndexUpdateMode.Manual;
 				_updateMode = value;
 				DataTable dt = Table;
 				switch(value)

@@ -58,13 +58,11 @@ namespace Solveto.IO
 				return true;
 
 			// does the first one increment one directory down?
-			char ch = path1[length1 - 1];
-			if (ch == Path.DirectorySeparatorChar
-				|| ch == Path.AltDirectorySeparatorChar)
+			if (IsEndWidthDirectorySeparator(path1))
 				return true;
 
 			// does the second one increment one directory down?
-			ch = path2[length1]; // note that length2 > length1
+			char ch = path2[length1]; // note that length2 > length1
 			if (ch == Path.DirectorySeparatorChar
 				|| ch == Path.AltDirectorySeparatorChar)
 				return true;

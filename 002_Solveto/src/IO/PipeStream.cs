@@ -71,11 +71,13 @@ namespace Solveto.IO
 		#region Interface
 
 		/// <summary>
-		/// Blocks until a client opens the pipe, because no overlapped structure is passed.
+		/// Blocks until a client opens the pipe, because no overlapped structure is passed. A
+		/// client that opened it already (ERROR_PIPE_CONNECTED) is connected too.
 		/// </summary>
 		public void Connect()
 		{
-			if(!WinKernel.ConnectNamedPipe(this.Handle, null))
+			if(!WinKernel.ConnectNamedPipe(this.Handle, null)
+				&& System.Runtime.InteropServices.Marshal.GetLastWin32Error() != 535)
 				throw new System.ComponentModel.Win32Exception();
 		}
 		#endregion

@@ -120,7 +120,7 @@ namespace Solveto.Net
 		}
 
 		/// <returns>the value of the parameter with the given name, or NULL if not found</returns>
-		public string this[string name] { get { return (string)Parameters[name]; } }
+		public string this[string name] { get { return Parameters[name] as string; } }
 
 		/// <returns>the value of the "charset" parameter</returns>
 		public string CharSetName { get { return this["charset"]; } }

@@ -42,8 +42,13 @@ namespace Solveto.Threading {
 		
 		private static void DynamicInvokeDone(IAsyncResult ar) {
 			// EndInvoke completes the async call and rethrows any exception the job raised, on the
-			// pool thread.
-			dynamicInvokeShim.EndInvoke(ar);
+			// pool thread, where it would end the process; it is traced instead.
+			try {
+				dynamicInvokeShim.EndInvoke(ar);
+			}
+			catch (Exception err) {
+				System.Diagnostics.Trace.WriteLine(err.ToString(), "DelegateObject");
+			}
 		}
 		
 	}

@@ -18,7 +18,8 @@ namespace Solveto.Xml
 		{
 			get
 			{
-				// Loaded lazily on first use, with no lock, so two threads may both load it.
+				// Loaded lazily on first use, with no lock, so two threads may both load it; it is
+				// published only once loaded.
 				if (_Default == null)
 				{
 					Type type = typeof(IdentityXslTransform);
@@ -27,10 +28,11 @@ namespace Solveto.Xml
 					Stream stm = type.Assembly.GetManifestResourceStream(type, "Identity.xslt");
 					if (stm == null) throw new FileNotFoundException("Identity.xslt not found");
 					XmlReader xr = new XmlTextReader(stm);
-					_Default = new XslTransform();
-					_Default.Load(xr);
+					XslTransform xslt = new XslTransform();
+					xslt.Load(xr);
 					xr.Close();
 					stm.Close();
+					_Default = xslt;
 				}
 				return _Default;
 			}

@@ -101,10 +101,7 @@ namespace Solveto.Drawing.Imaging
 		{
 			public bool		IsLeaf;
 			public uint		PixelCount;
-			/// <summary>
-			/// Sums are uint; very large images of bright colour can overflow them.
-			/// </summary>
-			public uint		RedSum,GreenSum,BlueSum;
+			public ulong	RedSum,GreenSum,BlueSum;
 			public ColorNode Next;
 			public ColorNode[] Child = new ColorNode[8];
 			public byte		ColorIndex;
@@ -148,7 +145,7 @@ namespace Solveto.Drawing.Imaging
 
 			public int RemoveLeaves()
 			{
-				uint r = 0,g = 0,b = 0;
+				ulong r = 0,g = 0,b = 0;
 				int leafCount = 0;
 				for(int i=0;i<Child.Length;i++)
 				{

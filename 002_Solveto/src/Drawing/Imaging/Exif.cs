@@ -109,9 +109,8 @@ namespace Solveto.Drawing.Imaging
 					return RotateFlipType.Rotate180FlipNone;
 				case /*BottomLeft=*/4:	// vertical mirror image
 					return RotateFlipType.RotateNoneFlipY;
-				// Values 5 and 7 map to the same RotateFlipType here.
 				case /*LeftTop=*/5:	// horiziontal mirror + right side up   
-					return RotateFlipType.Rotate270FlipX;
+					return RotateFlipType.Rotate90FlipX;
 				case /*RightTop=*/6:	// right side up
 					return RotateFlipType.Rotate90FlipNone;
 				case /*RightBottom=*/7:	// vertical mirror + right side up  

@@ -243,7 +243,10 @@ namespace Solveto.Drawing.Imaging
 				if (value == this.PixelFormat)
 					return;
 
-				Image = CreateBitmap(value, true);
+				// Graphics cannot draw into an indexed bitmap, so 8bpp indexed takes the adaptive
+				// palette.
+				Image = (value == PixelFormat.Format8bppIndexed)
+					? CreateBitmap(ConvertMode.Adaptive8bpp) : CreateBitmap(value, true);
 			}
 		}
 
@@ -530,6 +533,8 @@ namespace Solveto.Drawing.Imaging
 			// The rotation happens in place, so the instance and path stay the same and only the
 			// event is raised.
 			image.RotateFlip(rotateFlipType);
+			// The pixels now stand upright, so the tag goes and is not applied again.
+			image.RemovePropertyItem((int)Exif.Tag.Orientation);
 			OnImageChanged();
 		}
 

@@ -58,7 +58,9 @@ namespace Solveto.Text.Language {
 				// Close pairs with the Open in the constructor and must come before the reference
 				// is released.
 				felang.Close();
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(felang);
+				// felang is _instance under another interface, one wrapper released once below.
+				if (!object.ReferenceEquals(felang, _instance))
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(felang);
 				felang = null;
 			}
 			

@@ -57,7 +57,7 @@ namespace Solveto.Web.Mail
 					// Zone names are replaced by numeric offsets, since zzz accepts only numbers;
 					// for example "GMT" becomes "+0000".
 					if (char.IsLetter(tzs[0])) {
-						switch (tzs) {
+						switch (tzs.ToUpperInvariant()) {
 						case "UT":
 						case "Z":
 						case "GMT": value = value.Substring(0, idx) + "+0000"; break;

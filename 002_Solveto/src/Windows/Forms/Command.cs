@@ -58,7 +58,10 @@ namespace Solveto.Windows.Forms
 		public void Add(params object[] controls)
 		{
 			foreach (object control in controls)
+			{
 				Assign(control);
+				UpdateState(control);
+			}
 			Controls.AddRange(controls);
 		}
 
@@ -165,7 +168,8 @@ namespace Solveto.Windows.Forms
 			if (tbb != null)
 			{
 				// ButtonClick fires for every button on the toolbar, so OnToolbarButtonClick keeps
-				// only this command's own buttons.
+				// only this command's own buttons, and one handler serves them all.
+				tbb.Parent.ButtonClick -= new ToolBarButtonClickEventHandler(OnToolbarButtonClick);
 				tbb.Parent.ButtonClick += new ToolBarButtonClickEventHandler(OnToolbarButtonClick);
 				return;
 			}

@@ -142,6 +142,7 @@ namespace Solveto.Windows.Forms
 			TreeNode foundNode = null;
 			foreach (string p in path)
 			{
+				TreeNode parentNode = foundNode;
 				foreach (TreeNode node in nodes)
 				{
 					if (node.Text == p)
@@ -154,6 +155,9 @@ namespace Solveto.Windows.Forms
 						break;
 					}
 				}
+				// A segment that names no node finds nothing.
+				if (foundNode == parentNode)
+					return null;
 			}
 			return foundNode;
 		}

@@ -147,11 +147,11 @@ namespace Solveto.Windows.Forms
 			DelayedTreeNode dn = node as DelayedTreeNode;
 			if (dn != null)
 			{
-				// A node whose filling throws is left as it is, and the walk carries on with the
-				// rest.
+				// A node whose filling throws gets its placeholder back, to be filled on a later
+				// expansion, and the walk carries on with the rest.
 				try
 				{dn.EnsureChildNodes();}
-				catch (Exception) {}
+				catch (Exception) {dn.RefreshChildNodes();}
 			}
 		}
 

@@ -39,9 +39,13 @@ namespace Solveto.Windows.Forms
 			if (Form == null)
 				return;
 			Form form = Form;
-			// Form is cleared before Close so a second Dispose returns early.
+			// Form is cleared before Close so a second Dispose returns early. The form is closed on
+			// its own thread.
 			Form = null;
-			form.Close();
+			if (form.InvokeRequired)
+				form.Invoke(new MethodInvoker(form.Close));
+			else
+				form.Close();
 		}
 
 		private Form _disposeOnVisible;
