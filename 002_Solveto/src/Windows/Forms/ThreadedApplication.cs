@@ -107,6 +107,9 @@ namespace Solveto.Windows.Forms
 		private void RunCore()
 		{
 			Form form = (Form)Activator.CreateInstance(Type);
+			// The window is made on this thread before the caller goes on, so Dispose always finds
+			// it here and closes it on this thread.
+			IntPtr handle = form.Handle;
 			Form = form;
 			OnFormCreated();
 			// Blocks this thread until the form closes; the thread is a background thread, so it
