@@ -86,7 +86,7 @@ namespace	Solveto.Diagnostics
 			WriteLine(message,false);
 		}
 
-		public void WriteLine(string message,bool supressStatus)
+		public void WriteLine(string message,bool suppressStatus)
 		{
 			System.Text.StringBuilder text = new System.Text.StringBuilder();
 			if(Message != null)
@@ -97,7 +97,7 @@ namespace	Solveto.Diagnostics
 					text.Append(".");
 				text.Append(message);
 			}
-			if(!supressStatus)
+			if(!suppressStatus)
 				WriteStatus(text,": ");
 			Trace.WriteLine(text.ToString(),Category);
 		}

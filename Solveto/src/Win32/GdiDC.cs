@@ -19,7 +19,7 @@ namespace Solveto.Win32
 			ClipSiblings	= 0x00000010,
 			ParentClip		= 0x00000020,
 			ExcludeRgn		= 0x00000040,
-			InteresectRgn	= 0x00000080,
+			IntersectRgn	= 0x00000080,
 			ExcludeUpdate	= 0x00000100,
 			IntersectUpdate	= 0x00000200,
 			LockWindowUpdate= 0x00000400,
@@ -106,9 +106,9 @@ namespace Solveto.Win32
 			if(fWindow) {
 				flags|=GetDCExFlags.Window;
 			}
-			// InteresectRgn is added only for a non-zero region.
+			// IntersectRgn is added only for a non-zero region.
 			if(hrgnClip!=IntPtr.Zero) {
-				flags|=GetDCExFlags.InteresectRgn;
+				flags|=GetDCExFlags.IntersectRgn;
 			}
 			GetDC(hrgnClip, flags);
 		}

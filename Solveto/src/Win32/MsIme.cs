@@ -70,7 +70,7 @@ namespace Solveto.Win32 {
             UseNoRevWords									= 0x00008000,
 
             NoneMode										= 0x01000000,		// 活用文字変換使用禁止
-            PlauralClauseMode								= 0x02000000,		// AutomaticModeで講演単位の変換を行えなかった場合に講演単位に変換をブレイクダウン
+            PluralClauseMode								= 0x02000000,		// AutomaticModeで講演単位の変換を行えなかった場合に講演単位に変換をブレイクダウン
             SingleConvertMode								= 0x04000000,		// モードレス変換
             AutomaticMode									= 0x08000000,		// 唯一の候補の場合はそのままのモードで再変換
             PhrasePredictMode								= 0x10000000,
@@ -302,8 +302,7 @@ namespace Solveto.Win32 {
 			public nint	   pPrivate;
 			//------
 			public static MORRSLT FromPointer(nint resultPtr) {
-				MORRSLT rslt=(MORRSLT)Marshal.PtrToStructure(resultPtr, typeof(MORRSLT));
-				return rslt;
+				return (MORRSLT)Marshal.PtrToStructure(resultPtr, typeof(MORRSLT));
 			}
 			/// <summary>
 			/// Walks cWDD consecutive records, one Marshal.SizeOf(WDD) apart. On 64-bit the size is

@@ -29,9 +29,9 @@ namespace Solveto.Win32 {
 		/// "no code".
 		/// </summary>
 		public static Code GetErrorCode(Exception e) {
-			Win32Exception weq=e as Win32Exception;
-			if(weq!=null) {
-				return (Code)weq.NativeErrorCode;
+			Win32Exception win32Exception=e as Win32Exception;
+			if(win32Exception!=null) {
+				return (Code)win32Exception.NativeErrorCode;
 			}
 			int hr=Marshal.GetHRForException(e);
 			Code code=GetWin32Error(hr);
@@ -42,8 +42,7 @@ namespace Solveto.Win32 {
 			// to the thread's last error. That value is only meaningful if no other P/Invoke has
 			// run since the failure.
 			if(e is IOException && GetFacility(hr)==Facility.URT) {
-				int err=Marshal.GetLastWin32Error();
-				return (Code)err;
+				return (Code)Marshal.GetLastWin32Error();
 			}
 			return Code.ERROR_SUCCESS;
 		}

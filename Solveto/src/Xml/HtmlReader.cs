@@ -46,8 +46,7 @@ namespace Solveto.Xml
 		{
 			html = SkipToHtmlTag(html);
 			// noskip is true because the skip has already been done on the string.
-			HtmlReader r = new HtmlReader(new StringReader(html), true);
-			return r;
+			return new HtmlReader(new StringReader(html), true);
 		}
 
 		private Stream Stream;
@@ -73,8 +72,7 @@ namespace Solveto.Xml
 
 		public XPathDocument CreateXPathDocument()
 		{
-			XPathDocument doc = new XPathDocument(this);
-			return doc;
+			return new XPathDocument(this);
 		}
 
 		public XPathNavigator CreateNavigator()

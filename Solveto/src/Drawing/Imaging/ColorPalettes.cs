@@ -38,7 +38,7 @@ namespace Solveto.Drawing.Imaging
 			}
 		}
 
-		private static void ConvertToGrascale(object sender,ImagePixelEventArgs e)
+		private static void ConvertToGrayScale(object sender,ImagePixelEventArgs e)
 		{
 			e.ByteValue = e.ColorLuminanceByte;
 		}
@@ -135,7 +135,7 @@ namespace Solveto.Drawing.Imaging
 				return bmp.Palette;
 		}
 
-		public static ImagePixelEventHandler ImagePixelConverterToGrayScale = new ImagePixelEventHandler(ConvertToGrascale);
+		public static ImagePixelEventHandler ImagePixelConverterToGrayScale = new ImagePixelEventHandler(ConvertToGrayScale);
 		public static ImagePixelEventHandler ImagePixelConverterToWeb = new ImagePixelEventHandler(ConvertToWeb);
 		public static ImagePixelEventHandler ImagePixelConverterToWindows = new ImagePixelEventHandler(ConvertToWindows);
 	}

@@ -75,8 +75,7 @@ namespace Solveto.Drawing.Imaging
 		{
 			try
 			{
-				PropertyItem item = img.GetPropertyItem((int)tag);
-				return item;
+				return img.GetPropertyItem((int)tag);
 			}
 			catch(ArgumentException)
 			{
