@@ -301,12 +301,7 @@ namespace Solveto.Html
             {
                 try
                 {
-                    object obj = DocumentObject;
-                    if (obj == null)
-                    {
-                        return null;
-                    }
-                    return (obj as IHTMLDocument2);
+                    return DocumentObject as IHTMLDocument2;
                 }
                 catch
                 {
@@ -526,23 +521,23 @@ namespace Solveto.Html
                     return;
                 }
 
-                IHTMLStyle Style = Document.body.style;
+                IHTMLStyle style = Document.body.style;
 
                 if (value)
                 {
                     Font f = SystemInformation.MenuFont;
-                    Style.fontFamily = f.Name;
+                    style.fontFamily = f.Name;
                     // Gives the menu font size in points, so a 9-point font becomes "9pt".
-                    Style.fontSize = string.Format("{0}pt", f.SizeInPoints);
-                    Style.backgroundColor = "threedface";
+                    style.fontSize = string.Format("{0}pt", f.SizeInPoints);
+                    style.backgroundColor = "threedface";
                 }
                 else
                 {
                     // Empty strings clear the inline font settings so the page's own styles apply
                     // again.
-                    Style.fontFamily = "";
-                    Style.fontSize = "";
-                    Style.backgroundColor = "window";
+                    style.fontFamily = "";
+                    style.fontSize = "";
+                    style.backgroundColor = "window";
                 }
 
                 _isPanelStyleDelayed = false;
@@ -792,7 +787,7 @@ namespace Solveto.Html
 
         public bool IsWebBrowserObject(HtmlNavigationEventArgs e)
         {
-            return e.pDisp == (object)(WebBrowser.GetOcx());
+            return e.pDisp == WebBrowser.GetOcx();
         }
 
         internal object GetWebBrowserObject()
@@ -817,7 +812,7 @@ namespace Solveto.Html
 
         #region Navigation Events
 
-        public event HtmlNBeforeNavigateEventHandler BeforeNavigate;
+        public event HtmlBeforeNavigateEventHandler BeforeNavigate;
 
         private void OnBeforeNavigate2(object sender, DWebBrowserEvents2_BeforeNavigate2Event e)
         {
@@ -1266,7 +1261,7 @@ namespace Solveto.Html
             return HRESULT.E_NOTIMPL;
         }
 
-        HRESULT IDocHostUIHandler.ResizeBorder(IntPtr prcBorder, IntPtr pUIWindow, bool fRameWindow)
+        HRESULT IDocHostUIHandler.ResizeBorder(IntPtr prcBorder, IntPtr pUIWindow, bool fFrameWindow)
         {
             return HRESULT.E_NOTIMPL;
         }
@@ -1380,27 +1375,27 @@ namespace Solveto.Html
         [Flags()]
         private enum DLCTL : uint
         {
-            DLCTL_DLIMAGES = (uint)0x00000010,
-            DLCTL_VIDEOS = (uint)0x00000020,
-            DLCTL_BGSOUNDS = (uint)0x00000040,
-            DLCTL_NO_SCRIPTS = (uint)0x00000080,
-            DLCTL_NO_JAVA = (uint)0x00000100,
-            DLCTL_NO_RUNACTIVEXCTLS = (uint)0x00000200,
-            DLCTL_NO_DLACTIVEXCTLS = (uint)0x00000400,
-            DLCTL_DOWNLOADONLY = (uint)0x00000800,
-            DLCTL_NO_FRAMEDOWNLOAD = (uint)0x00001000,
-            DLCTL_RESYNCHRONIZE = (uint)0x00002000,
-            DLCTL_PRAGMA_NO_CACHE = (uint)0x00004000,
-            DLCTL_NO_BEHAVIORS = (uint)0x00008000,
-            DLCTL_NO_METACHARSET = (uint)0x00010000,
-            DLCTL_URL_ENCODING_DISABLE_UTF8 = (uint)0x00020000,
-            DLCTL_URL_ENCODING_ENABLE_UTF8 = (uint)0x00040000,
-            DLCTL_NOFRAMES = (uint)0x00080000,
-            DLCTL_FORCEOFFLINE = (uint)0x10000000,
-            DLCTL_NO_CLIENTPULL = (uint)0x20000000,
-            DLCTL_SILENT = (uint)0x40000000,
-            DLCTL_OFFLINEIFNOTCONNECTED = (uint)0x80000000,
-            DLCTL_OFFLINE = (uint)0x80000000,
+            DLCTL_DLIMAGES = 0x00000010,
+            DLCTL_VIDEOS = 0x00000020,
+            DLCTL_BGSOUNDS = 0x00000040,
+            DLCTL_NO_SCRIPTS = 0x00000080,
+            DLCTL_NO_JAVA = 0x00000100,
+            DLCTL_NO_RUNACTIVEXCTLS = 0x00000200,
+            DLCTL_NO_DLACTIVEXCTLS = 0x00000400,
+            DLCTL_DOWNLOADONLY = 0x00000800,
+            DLCTL_NO_FRAMEDOWNLOAD = 0x00001000,
+            DLCTL_RESYNCHRONIZE = 0x00002000,
+            DLCTL_PRAGMA_NO_CACHE = 0x00004000,
+            DLCTL_NO_BEHAVIORS = 0x00008000,
+            DLCTL_NO_METACHARSET = 0x00010000,
+            DLCTL_URL_ENCODING_DISABLE_UTF8 = 0x00020000,
+            DLCTL_URL_ENCODING_ENABLE_UTF8 = 0x00040000,
+            DLCTL_NOFRAMES = 0x00080000,
+            DLCTL_FORCEOFFLINE = 0x10000000,
+            DLCTL_NO_CLIENTPULL = 0x20000000,
+            DLCTL_SILENT = 0x40000000,
+            DLCTL_OFFLINEIFNOTCONNECTED = 0x80000000,
+            DLCTL_OFFLINE = 0x80000000,
         }
 
         /// <summary>
@@ -1433,7 +1428,7 @@ namespace Solveto.Html
             else
             {
                 // Clears only the given bits and keeps every other download flag as it is.
-                DownloadControl = (DLCTL)DownloadControl &~ (DLCTL)flags;
+                DownloadControl &= ~flags;
             }
             // The control reads DownloadControl only through the ambient property, so each change
             // has to be announced for it to ask again.
@@ -1648,10 +1643,10 @@ namespace Solveto.Html
 
         private bool QueryStatusWB(OLECMDID cmdId, OLECMDF flags)
         {
-            OLECMDF OLECMDf = WebBrowser.QueryStatusWB(cmdId);
+            OLECMDF status = WebBrowser.QueryStatusWB(cmdId);
             // True if any of the requested OLECMDF bits is set in the browser's status for the
             // command.
-            return ((OLECMDf & flags) != (OLECMDF)0);
+            return ((status & flags) != 0);
         }
 
         #endregion
@@ -1824,15 +1819,11 @@ namespace Solveto.Html
                 }
 
                 // Use Document.documentElement instead.
-                int top = 0;
-
                 // This fallback casts without a null check, so reading the position with no
                 // document throws.
                 IHTMLDocument3 doc = (IHTMLDocument3)Document;
                 IHTMLElement2 documentElement = (IHTMLElement2)doc.documentElement;
-                top = documentElement.scrollTop;
-
-                return top;
+                return documentElement.scrollTop;
             }
             set
             {

@@ -20,21 +20,21 @@ namespace Solveto.Html {
         public IHTMLEventObj EventObj
         {
             get {
-                IHTMLWindow2 okno=Window;
-                if (okno==null) return(null);
-                return(okno.@event); // IHTMLWindow2.event
+                IHTMLWindow2 window=Window;
+                if (window==null) return(null);
+                return(window.@event); // IHTMLWindow2.event
             }
         }
         
         public string WindowName
         {
             get {
-                IHTMLWindow2 okno=IHTMLWindow2;
-                return(okno.name);
+                IHTMLWindow2 window=IHTMLWindow2;
+                return(window.name);
             }
             set {
-                IHTMLWindow2 okno=IHTMLWindow2;
-                okno.name=value;
+                IHTMLWindow2 window=IHTMLWindow2;
+                window.name=value;
             }
         }
 
@@ -290,37 +290,37 @@ namespace Solveto.Html {
             AttachHandlers(this);
         }
 
-        private HtmlEventHandler __mClick=null;
-        private HtmlEventHandler __mMouseDown=null;
-        private HtmlEventHandler __mMouseOver=null;
-        private HtmlEventHandler __mMouseOut=null;
-        private HtmlEventHandler __mKeyPress=null;
+        private HtmlEventHandler _click=null;
+        private HtmlEventHandler _mouseDown=null;
+        private HtmlEventHandler _mouseOver=null;
+        private HtmlEventHandler _mouseOut=null;
+        private HtmlEventHandler _keyPress=null;
 
         public event HtmlEventHandler Click {
             // Add and remove lock on this instance, so subscriptions from different threads do not
             // lose each other.
-            [MethodImpl(MethodImplOptions.Synchronized)] add { __mClick+=value; }
-            [MethodImpl(MethodImplOptions.Synchronized)] remove { __mClick-=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] add { _click+=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] remove { _click-=value; }
         }
 
         public event HtmlEventHandler MouseDown {
-            [MethodImpl(MethodImplOptions.Synchronized)] add { __mMouseDown+=value; }
-            [MethodImpl(MethodImplOptions.Synchronized)] remove { __mMouseDown-=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] add { _mouseDown+=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] remove { _mouseDown-=value; }
         }
 
         public event HtmlEventHandler MouseOver {
-            [MethodImpl(MethodImplOptions.Synchronized)] add { __mMouseOver+=value; }
-            [MethodImpl(MethodImplOptions.Synchronized)] remove { __mMouseOver-=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] add { _mouseOver+=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] remove { _mouseOver-=value; }
         }
 
         public event HtmlEventHandler MouseOut {
-            [MethodImpl(MethodImplOptions.Synchronized)] add { __mMouseOut+=value; }
-            [MethodImpl(MethodImplOptions.Synchronized)] remove { __mMouseOut-=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] add { _mouseOut+=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] remove { _mouseOut-=value; }
         }
 
         public event HtmlEventHandler KeyPress {
-            [MethodImpl(MethodImplOptions.Synchronized)] add { __mKeyPress+=value; }
-            [MethodImpl(MethodImplOptions.Synchronized)] remove { __mKeyPress-=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] add { _keyPress+=value; }
+            [MethodImpl(MethodImplOptions.Synchronized)] remove { _keyPress-=value; }
         }
 
         /// <summary>
@@ -371,28 +371,28 @@ namespace Solveto.Html {
         }
 
         protected virtual void OnClick(HtmlEventArgs e) {
-            if (__mClick!=null)
-                __mClick(this,e);
+            if (_click!=null)
+                _click(this,e);
         }
 
         protected virtual void OnMouseDown(HtmlEventArgs e) {
-            if (__mMouseDown!=null)
-                __mMouseDown(this,e);
+            if (_mouseDown!=null)
+                _mouseDown(this,e);
         }
 
         protected virtual void OnMouseOver(HtmlEventArgs e) {
-            if (__mMouseOver!=null)
-                __mMouseOver(this,e);
+            if (_mouseOver!=null)
+                _mouseOver(this,e);
         }
 
         protected virtual void OnMouseOut(HtmlEventArgs e) {
-            if (__mMouseOut!=null)
-                __mMouseOut(this,e);
+            if (_mouseOut!=null)
+                _mouseOut(this,e);
         }
 
         protected virtual void OnKeyPress(HtmlEventArgs e) {
-            if (__mKeyPress!=null)
-                __mKeyPress(this,e);
+            if (_keyPress!=null)
+                _keyPress(this,e);
         }
 
         private ICustomDoc ICustomDoc {

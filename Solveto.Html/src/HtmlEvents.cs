@@ -9,7 +9,7 @@ using mshtml;
 namespace Solveto.Html {
     public delegate void HtmlEventHandler(object sender,HtmlEventArgs e);
     
-    public delegate void HtmlNBeforeNavigateEventHandler(
+    public delegate void HtmlBeforeNavigateEventHandler(
             object sender, HtmlBeforeNavigateEventArgs e);
 
     public delegate void HtmlNavigateErrorEventHandler(
@@ -268,7 +268,7 @@ namespace Solveto.Html {
         HRESULT OnFrameWindowActivate([In] bool fActivate);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        HRESULT ResizeBorder(IntPtr prcBorder, IntPtr pUIWindow, [In] bool fRameWindow);
+        HRESULT ResizeBorder(IntPtr prcBorder, IntPtr pUIWindow, [In] bool fFrameWindow);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
         HRESULT TranslateAccelerator(ref Message m,

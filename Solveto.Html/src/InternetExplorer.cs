@@ -40,8 +40,8 @@ namespace Solveto.Html {
 
         public static Uri[] GetLocationUris() {
             ArrayList al=new ArrayList();
-            InternetExplorer[] iea=GetInternetExplorers();
-            foreach (InternetExplorer ie in iea) {
+            InternetExplorer[] explorers=GetInternetExplorers();
+            foreach (InternetExplorer ie in explorers) {
                 // Each window's reference is released right after its location is read; a window
                 // with no location, such as a blank one, is left out.
                 try {
