@@ -93,8 +93,7 @@ namespace ObvaDex
                 if (_ver == null)
                 {
                     EnsureLoad();
-                    AssemblyName name = _assembly.GetName();
-                    _ver = name.Version;
+                    _ver = _assembly.GetName().Version;
                 }
                 return _ver;
             }
@@ -135,9 +134,7 @@ namespace ObvaDex
             get
             {
                 // This is the version of this library, not of the main assembly.
-                Assembly asm = Assembly.GetExecutingAssembly();
-                AssemblyName name = asm.GetName();
-                return name.Version;
+                return Assembly.GetExecutingAssembly().GetName().Version;
             }
         }
         public static readonly string DefaultUserAppDataRegistryFormat = "\\{0}.{1}.{2}";
@@ -206,8 +203,7 @@ namespace ObvaDex
             if (subKey != null && subKey.Length > 0)
                 name = name + "\\" + subKey;
             // Existing keys are opened writable so settings can be saved through the returned key.
-            RegistryKey key = fCreate ? Registry.CurrentUser.CreateSubKey(name) : Registry.CurrentUser.OpenSubKey(name, true);
-            return key;
+            return fCreate ? Registry.CurrentUser.CreateSubKey(name) : Registry.CurrentUser.OpenSubKey(name, true);
         }
         private static RegistryKey TakeOverVersionedRegistry(string format)
         {
@@ -314,7 +310,7 @@ namespace ObvaDex
                 if (message.IndexOf("{0}") >= 0)
                     message = string.Format(message, err.Message);
                 else
-                    message = (message + Resources.GetString("ShowErrorDetail")) + err.Message;
+                    message = message + Resources.GetString("ShowErrorDetail") + err.Message;
             }
             DialogResult dr = MessageBox.Show(owner, message, Title, buttons, MessageBoxIcon.Error);
             // Ctrl and Shift are checked when the dialog closes, not when it opens.
