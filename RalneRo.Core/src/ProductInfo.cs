@@ -146,17 +146,17 @@ namespace RalneRo.Core
 			string ie = "MSIE " + ObvaDex.AppMessage.IeVersion;
 
 			string os = null;
-			System.OperatingSystem Os = Environment.OSVersion;
-			switch (Os.Platform)
+			System.OperatingSystem system = Environment.OSVersion;
+			switch (system.Platform)
 			{
 				case PlatformID.Win32NT:
-					os = "; Windows NT " + Os.Version;
+					os = "; Windows NT " + system.Version;
 					break;
 				case PlatformID.Win32Windows:
-					os = "; Win 9x " + Os.Version;
+					os = "; Win 9x " + system.Version;
 					break;
 				default:
-					os = "; Windows " + Os.Version;
+					os = "; Windows " + system.Version;
 					break;
 			}
 
@@ -164,8 +164,7 @@ namespace RalneRo.Core
 			// Drops a leading "v", so "v4.0.30319" becomes "4.0.30319".
 			net = "; .NET CLR " + net.Substring (net[0] == 'v' ? 1 : 0);
 
-			string template2 = template;
-			_UserAgent = string.Format(template2, name, System.Windows.Forms.Application.ProductVersion,
+			_UserAgent = string.Format(template, name, System.Windows.Forms.Application.ProductVersion,
 				name != "RalneRo" ? "; RalneRo " + typeof(News).Assembly.GetName ().Version : null, ie, os, net);
 		}
 		#endregion

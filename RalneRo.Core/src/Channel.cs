@@ -127,9 +127,7 @@ namespace RalneRo.Core
 				}
 			}
 
-			Channel ch = (Channel)row[dc];
-
-			return ch;
+			return (Channel)row[dc];
 		}
 
 		//============================================================================================
@@ -853,7 +851,7 @@ namespace RalneRo.Core
 						return;
 					}
 				} else {
-					if (!IsAnyChildrenSuscribed(ChildChannels)) {
+					if (!IsAnyChildrenSubscribed(ChildChannels)) {
 						IsSubscribed = false;
 						return;
 					}
@@ -865,10 +863,10 @@ namespace RalneRo.Core
 			}
 		}
 
-		private static bool IsAnyChildrenSuscribed(Channel[] channels)
+		private static bool IsAnyChildrenSubscribed(Channel[] channels)
 		{
 			foreach (Channel ch in channels) {
-				if (ch.IsSubscribed || IsAnyChildrenSuscribed(ch.ChildChannels)) {
+				if (ch.IsSubscribed || IsAnyChildrenSubscribed(ch.ChildChannels)) {
 					return true;
 				}
 			}
@@ -1633,7 +1631,7 @@ namespace RalneRo.Core
 					}
 				} catch (System.Net.WebException ex) {
 					HttpWebResponse rs = ex.Response as HttpWebResponse;
-					if (rs != null && (int)rs.StatusCode == 304) {	// 304 Not Modified
+					if (rs != null && rs.StatusCode == HttpStatusCode.NotModified) {
 						UpdateLastModified(rs);
 					} else {
 						throw ex;
