@@ -122,7 +122,7 @@ namespace RalneRo.Windows
 			// The panels must share the context before the commands are built, since the menus and
 			// toolbar are filled from it.
 			this.ViewPanel.CommandContext = this.ChannelPanel.CommandContext = this.CommandContext;
-			InitializaCommand();
+			InitializeCommand();
 
 			this.ViewPanel.Preview.StatusTextChanged += OnHtmlStatusTextChanged;
 
@@ -597,7 +597,7 @@ namespace RalneRo.Windows
 			this.ViewPanel.EnsureNewsItemListIsVisible(this, EventArgs.Empty);
 		}
 
-		private void InitializaCommand()
+		private void InitializeCommand()
 		{
 			Solveto.Windows.Forms.CommandManager cm = this.CommandContext.CommandManager;
 			cm.AddTo(FileMenu,

@@ -822,8 +822,7 @@ namespace RalneRo.Windows
 
 				if (null != strId && strId.Length != 0)
 				{
-					int id = Convert.ToInt32(strId);
-					return id;
+					return Convert.ToInt32(strId);
 				}
 
 				element = element.parentElement;
@@ -838,8 +837,7 @@ namespace RalneRo.Windows
 			if (null == strId || strId.Length == 0)
 				return 0;
 
-			int id = Convert.ToInt32(strId);
-			return id;
+			return Convert.ToInt32(strId);
 		}
 
 		private static string GetIdString(IHTMLElement element, string attributeName)

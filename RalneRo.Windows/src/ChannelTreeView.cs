@@ -69,7 +69,7 @@ namespace RalneRo.Windows
                     CommandContext.DelayedChanged+=new CommandContextEventHandler(OnDelayedChanged);
                     // The context menu is rebuilt on each non-null assignment, replacing any
                     // earlier menu held in cm.
-                    InitializaCommand();
+                    InitializeCommand();
                 }
 
                 UpdateFromNews();
@@ -290,7 +290,7 @@ namespace RalneRo.Windows
             }
         }
 
-        private void InitializaCommand()
+        private void InitializeCommand()
         {
             CommandManager commandManager = CommandContext.CommandManager;
 

@@ -412,13 +412,13 @@ namespace RalneRo.Windows
 			// View
 			cg = cmdmgr.Add(null, new EventHandler(OnUpdateViewCommands));
 			cg.Add(CommandType.WebView, "Web 表示(&W)", new EventHandler(OnWebView), Shortcut.CtrlW);
-			cmdmgr.Add(CommandType.ViewStateAll, "すべて表示(&A)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
+			cmdmgr.Add(CommandType.ViewStateAll, "すべて表示(&A)", new EventHandler(OnFilterByItemState), new EventHandler(OnUpdateFilterByItemState)).Tag
 				= NewsItemView.ItemViewStateValues.All;
-			cmdmgr.Add(CommandType.ViewStateUnread, "未読のみを表示(&U)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
+			cmdmgr.Add(CommandType.ViewStateUnread, "未読のみを表示(&U)", new EventHandler(OnFilterByItemState), new EventHandler(OnUpdateFilterByItemState)).Tag
 				= NewsItemView.ItemViewStateValues.Unread;
-			cmdmgr.Add(CommandType.ViewStateUnreadOrLater, "未読と後で読むのみを表示(&O)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
+			cmdmgr.Add(CommandType.ViewStateUnreadOrLater, "未読と後で読むのみを表示(&O)", new EventHandler(OnFilterByItemState), new EventHandler(OnUpdateFilterByItemState)).Tag
 				= NewsItemView.ItemViewStateValues.UnreadOrLater;
-			cmdmgr.Add(CommandType.ViewStateLater, "後で読むのみを表示(&L)", new EventHandler(OnFiterByItemState), new EventHandler(OnUpdateFiterByItemState)).Tag
+			cmdmgr.Add(CommandType.ViewStateLater, "後で読むのみを表示(&L)", new EventHandler(OnFilterByItemState), new EventHandler(OnUpdateFilterByItemState)).Tag
 				= NewsItemView.ItemViewStateValues.Later;
 			cmdmgr.Add(CommandType.ViewDateAll, "すべての日付を表示(&0)", new EventHandler(OnViewDate), new EventHandler(OnUpdateViewDate)).Tag = TimeSpan.Zero;
 			cmdmgr.Add(CommandType.ViewDate1Day, "1 日以内のみを表示(&1)", new EventHandler(OnViewDate), new EventHandler(OnUpdateViewDate)).Tag = TimeSpan.FromDays(1);
@@ -1180,7 +1180,7 @@ namespace RalneRo.Windows
 			News.UserOptions.IsListView = !News.UserOptions.IsListView;
 		}
 
-		private void OnFiterByItemState(object sender, EventArgs e)
+		private void OnFilterByItemState(object sender, EventArgs e)
 		{
 			Command cmd = CommandManager.FromControl(sender);
 			NewsItemView items = NewsItemView;
@@ -1188,7 +1188,7 @@ namespace RalneRo.Windows
 			items.ApplyFilter();
 		}
 
-		private void OnUpdateFiterByItemState(object sender, EventArgs e)
+		private void OnUpdateFilterByItemState(object sender, EventArgs e)
 		{
 			Command cmd = (Command)sender;
 			NewsItemView items = NewsItemView;
