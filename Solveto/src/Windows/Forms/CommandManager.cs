@@ -11,7 +11,7 @@ namespace Solveto.Windows.Forms
 	public class CommandManager: CommandGroup
 	{
 		private static CommandManager _default;
-		private Hashtable Command = new Hashtable();
+		private Hashtable Commands = new Hashtable();
 		private Hashtable ByControl = new Hashtable();
 		private readonly System.Threading.Thread Thread = System.Threading.Thread.CurrentThread;
 
@@ -40,9 +40,9 @@ namespace Solveto.Windows.Forms
 		internal void AddToTable(Command cmd)
 		{
 			if (cmd.CommandEnum!=null)
-				Command.Add(cmd.CommandEnum, cmd);
+				Commands.Add(cmd.CommandEnum, cmd);
 			if (cmd.Name!=null)
-                Command.Add(cmd.Name, cmd);
+                Commands.Add(cmd.Name, cmd);
 		}
 
 		internal void AddControl(Command cmd, object control)
@@ -57,7 +57,7 @@ namespace Solveto.Windows.Forms
 		{
 			get
 			{
-				return (Command)Command[name];                
+				return (Command)Commands[name];                
 			}
 		}
 
@@ -65,7 +65,7 @@ namespace Solveto.Windows.Forms
 		{
 			get
 			{
-				return (Command)Command[name];
+				return (Command)Commands[name];
 			}
 		}
 
@@ -105,7 +105,7 @@ namespace Solveto.Windows.Forms
 				}
 				else if (item is Menu)
 				{
-					menuItems.Add((Menu)item);
+					menuItems.Add(item);
 					continue;
 				}
 				if (cmd == null)
@@ -174,7 +174,7 @@ namespace Solveto.Windows.Forms
 		{
 			if (System.Threading.Thread.CurrentThread != Thread)
 				return;
-			foreach (Command cmd in Command.Values)
+			foreach (Command cmd in Commands.Values)
 				cmd.OnUpdate(e);
 		}
 	}

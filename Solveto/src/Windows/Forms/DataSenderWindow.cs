@@ -88,7 +88,7 @@ namespace Solveto.Windows.Forms
 					DataReceivedEventArgs e = new DataReceivedEventArgs(m.LParam);
 					// A message with another tag, or one arriving with no subscriber, leaves
 					// Result at zero, so the sender reports failure.
-					if (e.Tag != (IntPtr)DefaultTag)
+					if (e.Tag != DefaultTag)
 						return;
 					m.Result = (IntPtr)1;
 					DataReceived(this, e);

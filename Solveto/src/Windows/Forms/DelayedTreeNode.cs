@@ -68,10 +68,7 @@ namespace Solveto.Windows.Forms
 				TreeNodeCollection nodes = Nodes;
 				if (nodes.Count != 1)
 					return false;
-				DelayedDummyNode ddn = nodes[0] as DelayedDummyNode;
-				if (ddn == null)
-					return false;
-				return true;
+				return nodes[0] is DelayedDummyNode;
 			}
 		}
 

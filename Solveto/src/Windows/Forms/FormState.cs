@@ -153,20 +153,17 @@ namespace Solveto.Windows.Forms
 		public void Save()
 		{
 			SaveStates();
-			string value = Value;
-			SaveValue(value);
+			SaveValue(Value);
 		}
 
 		protected virtual string LoadValue()
 		{
-			RegistryKey rk = RegistryKey;
-			return (string)rk.GetValue(KeyName);
+			return (string)RegistryKey.GetValue(KeyName);
 		}
 
 		protected virtual void SaveValue(string value)
 		{
-			RegistryKey rk = RegistryKey;
-			rk.SetValue(KeyName, value);
+			RegistryKey.SetValue(KeyName, value);
 		}
 
 		protected virtual RegistryKey RegistryKey
