@@ -15,14 +15,14 @@ namespace Solveto.IO
 
 		public static string EnsureEndsWithDirectorySeparator(string path, char ch)
 		{
-			if (IsEndWidthDirectorySeparator(path))
+			if (IsEndWithDirectorySeparator(path))
 				return path;
 
 			// A null path gives just the separator.
 			return path + ch;
 		}
 
-		public static bool IsEndWidthDirectorySeparator(string path)
+		public static bool IsEndWithDirectorySeparator(string path)
 		{
 			if (path == null)
 				return false;
@@ -58,7 +58,7 @@ namespace Solveto.IO
 				return true;
 
 			// does the first one increment one directory down?
-			if (IsEndWidthDirectorySeparator(path1))
+			if (IsEndWithDirectorySeparator(path1))
 				return true;
 
 			// does the second one increment one directory down?
@@ -81,17 +81,17 @@ namespace Solveto.IO
 		/// </summary>
 		public static string ReplaceInvalidPathChars(string name)
 		{
-			char[] adl = new char[name.Length];
+			char[] chars = new char[name.Length];
 
 			for (int i = 0; i < name.Length; i++)
 			{
 				char ch = name[i];
 				if (IsInvalidPathChar(ch)) ch = '_';
 
-				adl[i] = ch;
+				chars[i] = ch;
 			}
 
-			return new string(adl);
+			return new string(chars);
 		}
 
 		public static bool IsInvalidPathChar(char ch)

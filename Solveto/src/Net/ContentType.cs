@@ -95,7 +95,7 @@ namespace Solveto.Net
 		public bool IsMessage { get { return IsType("message"); } }
 		public bool IsMultiPart { get { return IsType("multipart"); } }
 
-		public string Extension { get { return (string)GetRegistryValue("Extension"); } }
+		public string Extension { get { return GetRegistryValue("Extension"); } }
 
 		string GetRegistryValue(string name)
 		{

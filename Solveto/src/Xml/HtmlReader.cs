@@ -77,8 +77,7 @@ namespace Solveto.Xml
 
 		public XPathNavigator CreateNavigator()
 		{
-			XPathDocument doc = new XPathDocument(this);
-			return doc.CreateNavigator();
+			return new XPathDocument(this).CreateNavigator();
 		}
 
 		public static XmlDocument CreateXmlDocumentFromString(string html)
@@ -112,8 +111,7 @@ namespace Solveto.Xml
 
 		private static string SkipToHtmlTag(string html)
 		{
-			Match match;
-			match = RegexSkipTo.Match(html);
+			Match match = RegexSkipTo.Match(html);
 			if (match.Success)
 			{
 				html = html.Substring(match.Index);

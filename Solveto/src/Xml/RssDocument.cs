@@ -359,9 +359,7 @@ namespace Solveto.Xml
 		}
 		public string SelectUrl(XmlNode node, params string[] xpaths)
 		{
-			string url = SelectString(node, xpaths);
-			url = ValidateUrl(url);
-			return url;
+			return ValidateUrl(SelectString(node, xpaths));
 		}
 		public static string ValidateUrl(string url)
 		{

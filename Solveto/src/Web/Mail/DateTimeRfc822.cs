@@ -20,8 +20,7 @@ namespace Solveto.Web.Mail
 		public static DateTime Parse(string value)
 		{
 			DateTimeFormatInfo dtfi = DateTimeFormatInfo.InvariantInfo;
-			DateTimeStyles styles = DateTimeStyles.AllowWhiteSpaces
-				| DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AllowInnerWhite;
+			DateTimeStyles styles = DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AllowInnerWhite;
 			
 			try {
 				// Fast path for the full form with weekday, seconds and numeric zone; anything

@@ -136,7 +136,7 @@ namespace Solveto.Web.Mail {
 				catch (SocketException e) {
 					// Error 10004 means the blocking call was interrupted by a socket close; the
 					// loop then listens again.
-					if ((e.ErrorCode) != 10004) {
+					if (e.ErrorCode != (int)SocketError.Interrupted) {
 						// exception was not caused by socket close: only the listener ends
 						if (ListenException != null)
 							ListenException(this, new ThreadExceptionEventArgs(e));
@@ -188,7 +188,7 @@ namespace Solveto.Web.Mail {
 				}
 			}
 			catch (Win32Exception e) {
-				if (e.NativeErrorCode != 10004) {
+				if (e.NativeErrorCode != (int)SocketError.Interrupted) {
 					// exception was not caused by socket close
 					throw;
 				}
