@@ -577,9 +577,8 @@ namespace Solveto.Drawing.Imaging
 			EncoderParameters parameters =
 				GetEncoderParametersToAdjustExifOrientation();
 
-			// Exif orientation tag
 			if (parameters != null)
-				image.RemovePropertyItem(274);
+				image.RemovePropertyItem((int)Exif.Tag.Orientation);
 
 			image.Save(path, GetRawFormatEncoder(), parameters);
 		}

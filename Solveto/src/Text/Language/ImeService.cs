@@ -86,7 +86,7 @@ namespace Solveto.Text.Language {
 				throw new InputTooLongException();
 			}
 			System.Runtime.InteropServices.Marshal.ThrowExceptionForHR((int)hr);
-			throw new System.Runtime.InteropServices.COMException("GerMorphResult", (int)hr);
+			throw new System.Runtime.InteropServices.COMException("GetMorphResult", (int)hr);
 		}
 		
 		public string GetPhonetic(string value)
