@@ -133,10 +133,10 @@ namespace Solveto.Html
 
             #endregion
 
-            private HtmlControl WebBrowser;
+            private HtmlControl HtmlControl;
             public WebBrowserEvent(HtmlControl browser)
             {
-                WebBrowser = browser;
+                HtmlControl = browser;
             }
             public void PropertyChange(string szProperty)
             {
@@ -155,7 +155,7 @@ namespace Solveto.Html
             }
             public void WindowSetResizable(bool Resizable)
             {
-                WebBrowser.OnWindowSetResizable(Resizable);
+                HtmlControl.OnWindowSetResizable(Resizable);
             }
             public void PrivacyImpactedStateChange(bool bImpacted)
             {
@@ -165,7 +165,7 @@ namespace Solveto.Html
             {
                 // The subclass decides whether the close is cancelled. The default returns false,
                 // which lets it close.
-                Cancel = WebBrowser.OnWindowClosing(IsChildWindow);
+                Cancel = HtmlControl.OnWindowClosing(IsChildWindow);
             }
             public void WindowSetLeft(int Left)
             {
@@ -190,7 +190,7 @@ namespace Solveto.Html
             }
             void DWebBrowserEvents2.OnVisible(bool Visible)
             {
-                WebBrowser.OnWindowVisible(Visible);
+                HtmlControl.OnWindowVisible(Visible);
             }
             public void DownloadBegin()
             {
@@ -228,7 +228,7 @@ namespace Solveto.Html
             [DispId(DISPID_WINDOWSETWIDTH)]
             public void WindowSetWidth(int Width)
             {
-                WebBrowser.OnWindowSetWidth(Width);
+                HtmlControl.OnWindowSetWidth(Width);
             }
             public void StatusTextChange(string Text)
             {
@@ -236,7 +236,7 @@ namespace Solveto.Html
             [DispId(DISPID_WINDOWSETHEIGHT)]
             public void WindowSetHeight(int Height)
             {
-                WebBrowser.OnWindowSetHeight(Height);
+                HtmlControl.OnWindowSetHeight(Height);
             }
             public void PrintTemplateTeardown(object pDisp)
             {
@@ -245,7 +245,7 @@ namespace Solveto.Html
             {
                 // The raw command id is cast to the enum, so ids outside it fall through the
                 // switch and only raise CommandStateChanged.
-                WebBrowser.OnCommandStateChanged((CommandStateChangeConstants)Command, Enable);
+                HtmlControl.OnCommandStateChanged((CommandStateChangeConstants)Command, Enable);
             }
         }
 
