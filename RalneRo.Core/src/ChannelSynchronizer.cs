@@ -212,7 +212,7 @@ namespace RalneRo.Core
 				return false;
 
 			NewsDataSet.ChannelRow[] kids = row.GetChannelRows();
-			if( (int)row.ChannelType == (int)ChannelType.Folder && kids.Length == 0 )
+			if( row.ChannelType == (int)ChannelType.Folder && kids.Length == 0 )
 				return true;
 
 			if( ! Channel.GetIsImported(row) )

@@ -194,12 +194,9 @@ namespace RalneRo.Core {
         static bool SetFlagsForUrl(News news, string url, Flags set, Flags reset) {
             DataColumn  col = news.News.FlagsColumn;
 
-            bool    f = false;
             ArrayList   rows = new ArrayList();
             news.FindNewsRowsByUrl(rows, url);
-            f |= News.SetFlags(rows, col, (int)set, (int)reset);
-
-            return f;
+            return News.SetFlags(rows, col, (int)set, (int)reset);
         }
 
 
@@ -387,7 +384,6 @@ namespace RalneRo.Core {
                 return h;
             }
 
-            new ArrayList(rows.Length);
             for (int i = 0; i < rows.Length; i++) {
                 NewsDataSet.NewsRow row = rows[i];
                 try {
@@ -428,13 +424,13 @@ namespace RalneRo.Core {
         public static void WriteHtml(TextWriter writer, NewsDataSet.NewsRow row) {
             News    news = (News)row.Table.DataSet;
             int     itemId = row.ItemId;
-            string  atrr = " " + NewsItemAttributeName + "=" + itemId;
+            string  attr = " " + NewsItemAttributeName + "=" + itemId;
             NewsItemView    view = news.NewsItemView;
             Channel channel = view.GetChannelIfSingle();
             bool    fUnread = IsUnread(row);
             string  s = fUnread ? " class=U" : " class=R";
 
-            writer.Write("<div class=T " + atrr + "><div class=C>");
+            writer.Write("<div class=T " + attr + "><div class=C>");
             AddCheckBox(writer, "NGCmd=MarkRead", "既読", !fUnread);
             AddCheckBox(writer, "NGCmd=MarkLater", "後で", IsLater(row));
             writer.Write("<span class=M>▼</span></div>");
@@ -448,7 +444,7 @@ namespace RalneRo.Core {
                 writer.Write(HttpUtility.HtmlAttributeEncode(link));
                 writer.Write("' ");
                 writer.Write(s);
-                writer.Write(atrr);
+                writer.Write(attr);
                 writer.Write(">");
             }
             writer.Write(row.IstitleNull() ? "件名がありません" : HttpUtility.HtmlEncode(row.title));

@@ -1,5 +1,6 @@
 using System;
 using Generic = System.Collections.Generic;
+using Solveto.Web.Mail;
 
 namespace RalneRo.Core
 {
@@ -228,9 +229,9 @@ namespace RalneRo.Core
 
 		public bool Is (Flags flags)
 		{
-			int flags2 = (int)flags;
+			int mask = (int)flags;
 			// True only when every requested bit is set, so combined flags need all of them.
-			return (UserRow.Flags & flags2) == flags2;
+			return (UserRow.Flags & mask) == mask;
 		}
 
 		public void Set (Flags flags, bool fSet)
@@ -269,11 +270,11 @@ namespace RalneRo.Core
 
 		public int Pop3Port
 		{
-			get { return UserRow.IsPop3PortNull () ? 110 : UserRow.Pop3Port; }
+			get { return UserRow.IsPop3PortNull () ? Pop3Server.DefaultPort : UserRow.Pop3Port; }
 			set
 			{
-				// Port 110 is stored as null, like the web-view default.
-				if (value == 110)
+				// The default port is stored as null, like the web-view default.
+				if (value == Pop3Server.DefaultPort)
 					UserRow.SetPop3PortNull ();
 				else
 					UserRow.Pop3Port = value;
