@@ -48,18 +48,18 @@ namespace RalneRo.Windows
 			{
 				case ChannelType.Folder:
 				case ChannelType.Error:
-					ImageIndex = SelectedImageIndex = 0;
+					ImageIndex = SelectedImageIndex = CommandContext.ImageFolder;
 					break;
 				case ChannelType.Uri:
-					ImageIndex = SelectedImageIndex = 4;
+					ImageIndex = SelectedImageIndex = CommandContext.ImageUriDisabled;
 					break;
 				case ChannelType.Subscribe:
 					// Subscribed channels show a different icon depending on whether they have
 					// children.
-					ImageIndex = SelectedImageIndex = Channel.HasChildren ? 2 : 3;
+					ImageIndex = SelectedImageIndex = Channel.HasChildren ? CommandContext.ImageUriFolder : CommandContext.ImageUri;
 					break;
 				case ChannelType.Filter:
-					ImageIndex = SelectedImageIndex = 10;
+					ImageIndex = SelectedImageIndex = CommandContext.ImageSearch;
 					break;
 				default:
 					// Any new channel type must be given an icon here or building the node throws.

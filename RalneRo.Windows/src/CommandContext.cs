@@ -961,12 +961,12 @@ namespace RalneRo.Windows
 			Channel c = SelectedChannel;
 			try
 			{
-				cmdmgr[CommandType.Subscribe].Enabled = !(c == null);
-				cmdmgr[CommandType.Unsubscribe].Enabled = !(c == null);
-				cmdmgr[CommandType.UpdateChannel].Enabled = !(c == null);
+				cmdmgr[CommandType.Subscribe].Enabled = c != null;
+				cmdmgr[CommandType.Unsubscribe].Enabled = c != null;
+				cmdmgr[CommandType.UpdateChannel].Enabled = c != null;
 				// Properties are offered only for URI channels.
 				cmdmgr[CommandType.ChannelProperty].Enabled = c != null && c.IsUri;
-				cmdmgr[CommandType.ExportChannelList].Enabled = !(c == null);
+				cmdmgr[CommandType.ExportChannelList].Enabled = c != null;
 			}
 			catch (RowNotInTableException err)
 			{
@@ -1223,7 +1223,6 @@ namespace RalneRo.Windows
 		private void OnUpdateViewCommands(object sender, EventArgs e)
 		{
 			global::Solveto.Windows.Forms.CommandManager cmdmgr = CommandManager;
-			NewsItemView items = NewsItemView;
 			cmdmgr[CommandType.WebView].Checked = !News.UserOptions.IsListView;
 		}
 

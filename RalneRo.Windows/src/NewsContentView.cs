@@ -452,9 +452,7 @@ namespace RalneRo.Windows
 
 		private void RenderBodyInnerHtml(TextWriter writer)
 		{
-			NewsDataSet.NewsRow row = WriteRenderingHtml(writer);
-
-			CurrentRow = row;
+			CurrentRow = WriteRenderingHtml(writer);
 		}
 
 		private void PostRender()
@@ -665,8 +663,6 @@ namespace RalneRo.Windows
 
 		private bool MarkRead(IHTMLElement element, bool shiftKey)
 		{
-			bool ret = true;
-
 			string tag = element.tagName.ToUpper();
 			// The article id is searched on the element and its ancestors; 0 means no article, and
 			// a non-numeric attribute makes Convert.ToInt32 throw.
@@ -723,7 +719,7 @@ namespace RalneRo.Windows
 				}
 			}
 
-			return ret;
+			return true;
 		}
 
 		protected override void OnKeyPressHtml (object sender, HtmlEventArgs e)

@@ -625,11 +625,11 @@ namespace RalneRo.Windows
 			Core.User user = news.UserOptions;
 			chkListView.Checked = user.IsListView;
 			// The cast truncates, so a stored 2.7 seconds loads as 2.
-			int mark_read = (int)user.MarkReadInterval.TotalSeconds;
-			chkAutoMarkRead.Checked = mark_read > 0;
+			int markReadSeconds = (int)user.MarkReadInterval.TotalSeconds;
+			chkAutoMarkRead.Checked = markReadSeconds > 0;
 			// Zero stored means auto mark-read is off. The spinner's minimum is 1, so 0 cannot be
 			// written to it; 5 is shown instead so that re-enabling starts from a usable value.
-			numAutoMarkRead.Value = mark_read > 0 ? mark_read : 5;
+			numAutoMarkRead.Value = markReadSeconds > 0 ? markReadSeconds : 5;
 			chkAutoNavigate.Checked = user.IsAutoNavigate;
 			WebViewMaxItems.Value = user.WebViewMaxItems;
 			chkExternalBrowser.Checked = user.IsExternalBrowser;
@@ -650,9 +650,9 @@ namespace RalneRo.Windows
 
 			// Both radio buttons are set explicitly so the pair is consistent whichever way the
 			// flag points.
-			bool mr_exclude = user.IsAutoMarkReadExcept;
-			AutoMarkReadExcept.Checked = mr_exclude;
-			AutoMarkRead.Checked = !mr_exclude;
+			bool isExcept = user.IsAutoMarkReadExcept;
+			AutoMarkReadExcept.Checked = isExcept;
+			AutoMarkRead.Checked = !isExcept;
 
 			MailUnread.Checked = user.IsMailUnread;
 			MailLater.Checked = user.IsMailLater;
