@@ -426,7 +426,6 @@ namespace RalneRo.Windows
 			// 
 			this.NotifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("NotifyIcon.Icon")));
 			this.NotifyIcon.Text = "RalneRo";
-			this.NotifyIcon.Visible = true;
 			this.NotifyIcon.Click += new System.EventHandler(this.OnNotifyIconClick);
 			// 
 			// AddressTextBox
@@ -474,6 +473,14 @@ namespace RalneRo.Windows
 
 
 		#endregion
+
+		protected override void OnVisibleChanged(EventArgs e)
+		{
+			base.OnVisibleChanged(e);
+			// The tray icon's window is made only once the first show has closed the splash: under
+			// Mono the splash thread's message loop also handles this thread's windows.
+			if ( Visible ) NotifyIcon.Visible = true;
+		}
 
 		private void OnNotifyIconClick(object sender, System.EventArgs e)
 		{
